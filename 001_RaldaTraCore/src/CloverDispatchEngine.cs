@@ -529,6 +529,7 @@ public sealed class CloverDispatchEngine
         // with no header the wait is 60 seconds. Example: a Retry-After of 5 seconds becomes 15.
         if (response.StatusCode == HttpStatusCode.TooManyRequests)
             throw new CloverRateLimitException(
+                "Clover is rate limiting requests (HTTP 429). Polling will retry later.",
                 TimeSpan.FromSeconds(Math.Clamp(
                     (response.Headers.RetryAfter?.Delta ??
                         ((response.Headers.RetryAfter?.Date - DateTimeOffset.UtcNow) ?? TimeSpan.FromSeconds(60))).TotalSeconds,
@@ -814,7 +815,7 @@ public sealed class CloverDispatchEngine
         // removed.
         if (lineItems.Count == 0) return false;
         // The combined ticket uses this entry's heading and a 10-second timeout.
-        ApplianceSendResult result = await appliance.SendReceiptAsync(
+        ApplianceOperationResult result = await appliance.SendReceiptAsync(
             target.Host,
             target.Port,
             entry.Heading,

@@ -42,6 +42,11 @@ public sealed class CloverOAuthException : Exception
 
     public HttpStatusCode? StatusCode { get; }
     public string ResponseBody { get; }
+    /// <summary>
+    /// A readiness code for the status snapshot: a Clover HTTP answer gives its status, an error
+    /// before any HTTP call means the merchant must authorize again.
+    /// </summary>
+    public string Code => StatusCode is { } status ? $"clover_oauth_http_{(int)status}" : "clover_reauthorization_required";
 }
 
 public sealed class CloverAccessTokenProvider

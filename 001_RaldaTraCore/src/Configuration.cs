@@ -8,6 +8,7 @@ namespace RaldaTra.Core;
 public sealed class RaldaTraConfiguration
 {
     public int SchemaVersion { get; set; } = 1;
+    public bool AutoUpdateEnabled { get; set; }
     public List<EnvironmentConfiguration> Environments { get; set; } = new();
 }
 

@@ -8,5 +8,5 @@ namespace RaldaTra.Core;
 public interface ISecretStore
 {
     Task SetAsync(string name, string value, CancellationToken cancellationToken = default);
-    Task<string> GetAsync(string name, CancellationToken cancellationToken = default);
+    Task<string?> GetAsync(string name, CancellationToken cancellationToken = default);
 }

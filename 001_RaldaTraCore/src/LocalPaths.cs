@@ -37,6 +37,7 @@ public sealed class LocalPaths
     public string StatusPath => Path.Combine(DataDirectory, "status.json");
     public string UpdateStatusPath => Path.Combine(DataDirectory, "update-status.json");
     public string ActivityLogPath => Path.Combine(LogsDirectory, "raldatra.log");
+    public string GetAppMsiPath() => Path.Combine(UpdateDirectory, "RaldaTra.msi");
 
     public string ActivationRequestPath => Path.Combine(DataDirectory, "activation-request.flag");
     public string UpdateCheckRequestPath => Path.Combine(DataDirectory, "update-check-request.flag");

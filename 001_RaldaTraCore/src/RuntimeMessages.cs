@@ -14,7 +14,7 @@ public enum DeliveryAuthorizationMode
     InitialSetupRequired, Active, OfflineGrace, UpdateRequired, LicenseRejected, ValidationExpired
 }
 
-public sealed class ValidationCoordinator
+public sealed partial class ValidationCoordinator
 {
     private readonly LocalPaths paths; private readonly DeviceIdentityStore devices; private readonly ReleaseManifestClient releases; private readonly LicenseValidationClient licensing; private readonly ISecretStore secrets; private readonly DeploymentOptions options;
     /// <summary>

@@ -23,7 +23,7 @@ var deploymentOptions = new DeploymentOptions();
 // reload of appsettings.json does not change the values its consumers see.
 builder.Configuration.Bind(deploymentOptions);
 builder.Services.AddSingleton(deploymentOptions);
-builder.Services.AddSingleton<LocalPaths>();
+builder.Services.AddSingleton(_ => new LocalPaths(builder.Configuration["DataRoot"]));
 builder.Services.AddSingleton<ConfigurationStore>();
 builder.Services.AddSingleton<ISecretStore, DpapiSecretStore>();
 builder.Services.AddSingleton<LegacyImporter>();

@@ -50,18 +50,35 @@ public sealed class RaldaTraWorker(
         var lastDispatchScan = DateTimeOffset.MinValue;
         // The authorization request starts once here and is not awaited. The loop polls its state
         // on each pass, so a slow request only delays polling and does not block the loop.
-        var deliveryAuthorizationTask = dispatchEngine.GetAuthorizedRestaurantSettingsAsync(stoppingToken);
+        var deliveryAuthorizationTask = validationCoordinator.ValidateNowAsync(DateTimeOffset.UtcNow, stoppingToken);
         DeliveryAuthorization? deliveryAuthorization = null;
         var checkedAtByEnvironment = new Dictionary<string, DateTimeOffset>(StringComparer.OrdinalIgnoreCase);
         // Holds the latest cycle result for each environment. A new cycle replaces its
         // environment's entry, and the published totals are sums across all entries.
         var cycleResultsByEnvironment = new Dictionary<string, DispatchCycleResult>(StringComparer.OrdinalIgnoreCase);
-        var pollStatusesByEnvironment = new Dictionary<string, EnvironmentPollStatus>(StringComparer.OrdinalIgnoreCase);
+        var pollStatusesByEnvironment = statusSnapshotStore.PollStatuses;
         var backoffUntilByEnvironment = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        // Set when the desktop asks for an update check; cleared once the desktop has an answer.
+        var updateCheckRequested = false;
         while (!stoppingToken.IsCancellationRequested)
         {
             try
             {
+                // The desktop writes these request files: a new activation key asks for a fresh
+                // online validation, and Refresh asks for an immediate signed update check.
+                if (File.Exists(localPaths.ActivationRequestPath))
+                {
+                    File.Delete(localPaths.ActivationRequestPath);
+                    validationCoordinator.RequestRevalidation();
+                }
+                if (File.Exists(localPaths.UpdateCheckRequestPath))
+                {
+                    File.Delete(localPaths.UpdateCheckRequestPath);
+                    updateCheckRequested = true;
+                    lastManifestCheck = DateTimeOffset.MinValue;
+                    await updateProgressStore.WriteAsync(UpdateStages.Checking, "Checking for a signed RaldaTra update…", stoppingToken);
+                }
+
                 // A successfully completed task stays completed, so this branch runs on every
                 // later pass. Each time it restamps the last successful check and clears local
                 // readiness.
@@ -90,7 +107,7 @@ public sealed class RaldaTraWorker(
                     // A failed or cancelled attempt is retried on the next pass. While the new
                     // task is still running, neither branch above fires, and deliveryAuthorization
                     // keeps its previous value, which is null before the first success.
-                    deliveryAuthorizationTask = dispatchEngine.GetAuthorizedRestaurantSettingsAsync(stoppingToken);
+                    deliveryAuthorizationTask = validationCoordinator.ValidateNowAsync(DateTimeOffset.UtcNow, stoppingToken);
                 }
 
                 // Leaving config null until authorization exists means the environment list below
@@ -105,6 +122,7 @@ public sealed class RaldaTraWorker(
                 // Which case runs at all depends on the cached state read next, not on this
                 // result.
                 var cloverValidation = await validationCoordinator.EnsureRestaurantCloverEntitlementAsync(now, stoppingToken);
+                statusSnapshotStore.SetAuthorization(cloverValidation.Authorization);
                 if (!cloverValidation.Valid)
                 {
                     if (cloverValidation.TransientFailure)
@@ -240,7 +258,7 @@ public sealed class RaldaTraWorker(
                                 statusSnapshotStore.UpdateEnvironmentPollStatus(environment.Id, environment.DisplayName, EnvironmentStarted: checkedAt, EnvironmentCompleted: pollStatus?.LastCompletedUtc, EnvironmentSuccess: pollStatus?.LastSuccessfulPollUtc, LastHttpStatus: pollStatus?.LastHttpStatusCode, LastError: pollStatus?.LastError);
                                 try
                                 {
-                                    var cycleResult = await dispatchEngine.RunSingleEnvironmentCycleAsync(environment, stoppingToken);
+                                    var cycleResult = await dispatchEngine.RunAsync(environment, cloverValidation.Authorization.CanDeliver, stoppingToken);
                                     // For direct access-token authorization, a cycle counts as
                                     // successful unless it requires a pause; otherwise the cycle's
                                     // own flag decides. This value only feeds the log line, and
@@ -361,7 +379,7 @@ public sealed class RaldaTraWorker(
                             statusSnapshotStore.UpdateEnvironmentPollStatus(environment.Id, environment.DisplayName, EnvironmentStarted: startupCheckedAt, EnvironmentCompleted: pollStatus?.LastCompletedUtc, EnvironmentSuccess: pollStatus?.LastSuccessfulPollUtc, LastHttpStatus: pollStatus?.LastHttpStatusCode, LastError: pollStatus?.LastError);
                             try
                             {
-                                var cycleResult = await dispatchEngine.RunSingleEnvironmentCycleAsync(environment, stoppingToken);
+                                var cycleResult = await dispatchEngine.RunAsync(environment, cloverValidation.Authorization.CanDeliver, stoppingToken);
                                 var pollSucceeded = deliveryAuthorization!.Source == DeliveryAuthorization.DirectAccessTokenSource
                                     ? cycleResult.SafetyDecision != DeliverySafetyDecisionKind.PauseRequired
                                     : cycleResult.Succeeded;
@@ -490,7 +508,7 @@ public sealed class RaldaTraWorker(
                         }
 
                         lastDispatchScan = DateTimeOffset.UtcNow;
-                        activityLog.WriteInformation($"Validation accepted. Grace expires {receipt.GraceExpiresUtc:O}.");
+                        activityLog.WriteInformation($"Validation accepted. Grace expires {receipt.OfflineGraceExpiresUtc:O}.");
                         foreach (var environment in config?.Environments
                                      .Where(environment => environment.Enabled) ?? [])
                         {
@@ -513,7 +531,7 @@ public sealed class RaldaTraWorker(
                     default:
                         // Here the receipt's own code and message are logged, and the cached
                         // entitlement state is left as it is.
-                        activityLog.WriteWarning($"Validation failed without rejecting the license; cached state remains authoritative. {receipt.ResultCode}: {receipt.Message}");
+                        activityLog.WriteWarning($"Validation failed without rejecting the license; cached state remains authoritative. {receipt.Mode}: {receipt.Message}");
                         break;
                 }
 
@@ -540,7 +558,7 @@ public sealed class RaldaTraWorker(
                         // The check is stamped before fetching. If the fetch throws, the outer
                         // catch logs it, and the next attempt waits a full hour.
                         lastManifestCheck = DateTimeOffset.UtcNow;
-                        if (string.IsNullOrWhiteSpace(deploymentOptions.ManifestUrl))
+                        if (string.IsNullOrWhiteSpace(deploymentOptions.Release.ManifestUrl))
                         {
                             statusSnapshotStore.SetUpdateReadiness(UpdateReadinessCodes.ManifestNotInstalled, "Set DeploymentOptions:ManifestUrl before enabling updates.");
                         }
@@ -549,7 +567,7 @@ public sealed class RaldaTraWorker(
                             // The manifest comes from the verifying client. The readiness flags
                             // are only cleared and the poll only recorded after that call returns
                             // without throwing.
-                            var manifest = await releaseManifestClient.FetchVerifiedAsync(deploymentOptions.ManifestUrl, stoppingToken);
+                            var manifest = await releaseManifestClient.GetAsync(deploymentOptions.Release, stoppingToken);
                             statusSnapshotStore.ClearUpdateReadiness();
                             statusSnapshotStore.UpdateManifestPoll();
                             // The path is derived from the app MSI path by replacing ".msi" with
@@ -564,6 +582,11 @@ public sealed class RaldaTraWorker(
                                 if (updateDecision == ReleaseUpdateDecision.NoUpdateAvailable)
                                 {
                                     activityLog.WriteInformation($"No package update needed. Current app version matches manifest `{manifest.Version}` ({manifest.BuildStamp}).");
+                                    if (updateCheckRequested)
+                                    {
+                                        updateCheckRequested = false;
+                                        await updateProgressStore.WriteAsync(UpdateStages.UpToDate, $"RaldaTra is up to date ({manifest.Version}).", stoppingToken);
+                                    }
                                 }
                                 else
                                 {
@@ -583,6 +606,7 @@ public sealed class RaldaTraWorker(
                                     // token comes from the authorization, which is non-null
                                     // whenever config is.
                                     var staged = await updatePackageStager.StageUpdateToPendingAsync(manifest, deliveryAuthorization!.AccessToken, operationLabel, updateDecision == ReleaseUpdateDecision.SecurityCritical, stoppingToken);
+                                    updateCheckRequested = false;
                                     if (staged.Staged)
                                     {
                                         // The launcher only runs when the stager reports that a
@@ -622,6 +646,13 @@ public sealed class RaldaTraWorker(
                 // Runs on every pass, including after a continue or an exception, so the dispatch
                 // interval always counts from the end of the latest pass.
                 lastDispatchScan = DateTimeOffset.UtcNow;
+                // A requested check that this pass could not run still gets an answer, so the
+                // desktop does not wait for its timeout.
+                if (updateCheckRequested && !stoppingToken.IsCancellationRequested)
+                {
+                    updateCheckRequested = false;
+                    await updateProgressStore.WriteAsync(UpdateStages.Failed, "No signed update check ran: automatic updates are off or not ready. " + statusSnapshotStore.GetSnapshot().EffectiveUpdateReadiness().Detail, CancellationToken.None);
+                }
             }
 
             // A continue inside the try skips this delay. That is why each early-exit case above
