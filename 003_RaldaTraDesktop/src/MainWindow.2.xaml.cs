@@ -31,11 +31,11 @@ public partial class MainWindow : Window
         // A null authorization and any mode not listed here both land on the default arm.
         AuthorizationModeText.Text = authorization?.Mode switch
         {
-            DeliveryAuthorizationMode.Valid => "Delivery enabled",
-            DeliveryAuthorizationMode.Grace => "Offline grace period",
+            DeliveryAuthorizationMode.Active => "Delivery enabled",
+            DeliveryAuthorizationMode.OfflineGrace => "Offline grace period",
             DeliveryAuthorizationMode.UpdateRequired => "Update required",
-            DeliveryAuthorizationMode.ActivationRequired => "Activation required",
-            DeliveryAuthorizationMode.Rejected => "License rejected",
+            DeliveryAuthorizationMode.InitialSetupRequired => "Activation required",
+            DeliveryAuthorizationMode.LicenseRejected => "License rejected",
             DeliveryAuthorizationMode.ValidationExpired => "Validation expired",
             _ => "Service status unavailable",
         };
@@ -201,12 +201,8 @@ public partial class MainWindow : Window
                 else
                     targetSummary = "No appliance target configured";
 
-                return new EnvironmentToggleRow(
-                    environment.Id,
-                    environment.DisplayName,
-                    environment.Enabled,
-                    $"{enabledRoutes} of {environment.Routes.Count} routes enabled",
-                    targetSummary);
+                var row = BuildEnvironmentToggleRow(environment);
+                return row with { StatusText = $"{row.StatusText} · {enabledRoutes} of {environment.Routes.Count} routes enabled · {targetSummary}" };
             }).ToList();
         }
         finally
@@ -216,26 +212,12 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// One row per environment. A null LastPoll shows "Not polled" and "Never", and a missing
-    /// failure category becomes an empty string.
+    /// One row per environment; the base URL, merchant, lookback and bootstrap setting are shown in
+    /// the details window.
     /// </summary>
     private void BindCloverDiagnostics()
     {
-        CloverDiagnosticsGrid.ItemsSource = _configuration.Environments.Select(environment =>
-        {
-            var poll = environment.LastPoll;
-            var result = poll is null
-                ? "Not polled"
-                : poll.Connected ? "Connected" : "Failed";
-            return new CloverDiagnosticRow(
-                environment.DisplayName,
-                environment.CloverBaseUrl,
-                environment.CloverMerchantId,
-                poll?.LastSuccessfulPollLocal ?? "Never",
-                result,
-                poll?.FailureCategory ?? "",
-                $"{environment.LookbackSummary} · bootstrap without send: {(environment.BootstrapWithoutSend ? "On" : "Off")}");
-        }).ToList();
+        CloverDiagnosticsGrid.ItemsSource = _configuration.Environments.Select(BuildCloverDiagnosticRow).ToList();
     }
 
     /// <summary>

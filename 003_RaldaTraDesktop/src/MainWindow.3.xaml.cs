@@ -9,6 +9,7 @@
  * panel across later history refreshes.
  */
 using System.Drawing;
+using System.IO;
 using System.IO.Pipes;
 using System.Net.Http;
 using System.ServiceProcess;
@@ -50,7 +51,7 @@ public partial class MainWindow
             candidate => string.Equals(candidate.EnvironmentId, environment.Id, StringComparison.OrdinalIgnoreCase));
         if (status is null)
         {
-            EnvironmentPollStatusText.Text = _lastStatus?.Authorization.Mode == DeliveryAuthorizationMode.Observation
+            EnvironmentPollStatusText.Text = _lastStatus?.Authorization.Mode == DeliveryAuthorizationMode.InitialSetupRequired
                 ? "Dormant until product activation is completed in Settings."
                 : IsWindowsServiceInstalled()
                     ? "Waiting for the Windows service to complete its first Clover poll."
@@ -62,14 +63,14 @@ public partial class MainWindow
         // environment never shows stale success figures.
         if (!string.IsNullOrWhiteSpace(status.LastError))
         {
-            EnvironmentPollStatusText.Text = $"Last attempt {status.LastAttemptUtc?.ToLocalTime():g} failed: {status.LastError}";
+            EnvironmentPollStatusText.Text = $"Last attempt {status.LastStartedUtc?.ToLocalTime():g} failed: {status.LastError}";
             return;
         }
 
         // An attempt with no success yet is reported as a pending request rather than as a
         // failure.
         EnvironmentPollStatusText.Text = status.LastSuccessfulPollUtc is null
-            ? $"Poll requested {status.LastAttemptUtc?.ToLocalTime():g}; waiting for Clover."
+            ? $"Poll requested {status.LastStartedUtc?.ToLocalTime():g}; waiting for Clover."
             : $"Last successful poll {status.LastSuccessfulPollUtc.Value.ToLocalTime():g} · {status.OrdersScanned} order(s), {status.ItemsObserved} item(s), {status.ItemsDelivered} delivered, {status.QueueDepth} pending.";
     }
 
@@ -265,8 +266,8 @@ public partial class MainWindow
             OfferElevation(
                 "Administrator privileges are required to read the protected Clover token. After restart, return to Orders and load this order ID.",
                 "--orders",
-                statusTextBlock: ReplayStatusText,
-                refreshDashboardAfter: true);
+                "",
+                ReplayStatusText);
         }
         catch (Exception exception)
         {

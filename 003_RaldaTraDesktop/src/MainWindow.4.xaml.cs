@@ -158,7 +158,7 @@ public partial class MainWindow : Window
             CloverDiagnosticStatusText.Text = "Administrator access is required to read protected Clover tokens.";
             OfferElevation("The app must restart with administrator privileges to test protected Clover tokens.",
                 "--diagnostics",
-                selectedOrder: null,
+                "",
                 CloverDiagnosticStatusText);
             return;
         }
@@ -207,7 +207,7 @@ public partial class MainWindow : Window
             {
                 OfferElevation("The app must restart with administrator privileges to test protected Clover tokens.",
                     "--diagnostics",
-                    selectedOrder: null,
+                    "",
                     CloverDiagnosticStatusText);
             }
 
@@ -276,7 +276,8 @@ public partial class MainWindow : Window
             // here and keeps its earlier message.
             _cloverTokenTestResults[environment.Id] = new CloverConnectionTestResult(
                 false,
-                "Protected token access was denied.");
+                "Protected token access was denied.",
+                0);
         }
         finally
         {
@@ -412,10 +413,10 @@ public partial class MainWindow : Window
             OfferElevation(
                 "RaldaTra will reopen on this environment with administrator privileges. For security, enter the credential values again after it restarts.",
                 "--environments",
-                selectedOrder: null,
+                "",
                 EnvironmentSaveStatusText,
                 true,
-                selectedEnvironmentId: EnvironmentIdText.Text.Trim());
+                environmentId: EnvironmentIdText.Text.Trim());
             return;
         }
 
@@ -635,7 +636,7 @@ public partial class MainWindow : Window
             OfferElevation(
                 "The app must restart with administrator privileges to read the protected Clover token.",
                 "--environments",
-                selectedOrder: null,
+                "",
                 RouteSaveStatusText);
             return;
         }

@@ -224,7 +224,7 @@ public partial class MainWindow : Window
 
         try
         {
-            await EnsureServiceRunningAsync(showExistingErrors: true);
+            await EnsureServiceRunningAsync(allowElevation: true);
             await RefreshAsync();
             await RequestAndMonitorUpdateAsync("manual refresh");
         }
@@ -539,7 +539,7 @@ public partial class MainWindow : Window
         // Each generated row button calls TestCloverEnvironmentButton_Click; double-clicking the
         // grid raises a separate handler.
         CloverDiagnosticsGrid.Columns.Add(new DataGridTemplateColumn { CellTemplate = CreateButtonTemplate("Test", TestCloverEnvironmentButton_Click) });
-        CloverDiagnosticsGrid.MouseDoubleClick += CloverDiagnosticsGrid_MouseDoubleClick;
+        CloverDiagnosticsGrid.MouseDoubleClick += CloverDiagnosticsGrid_PreviewMouseLeftButtonUp;
         TestAllCloverButton = CreateButton("Test all", TestAllCloverButton_Click);
         CloverDiagnosticStatusText = new TextBlock { TextWrapping = TextWrapping.Wrap };
 

@@ -131,3 +131,16 @@ if (IsWithinButton(e.OriginalSource as DependencyObject) || CloverDiagnosticsGri
             new CloverDiagnosticDetailsWindow(environment, status, row.PollingText, row.TokenTest, authentication) { Owner = this }.ShowDialog();
         }
     }
+
+/// <summary>
+/// Copies through the WinForms clipboard on the calling UI thread, which retries a busy clipboard
+/// before throwing ExternalException to the caller.
+/// </summary>
+internal static class ClipboardTextCopier
+{
+    public static Task CopyAsync(string text)
+    {
+        WinFormsClipboard.SetText(text, WinFormsClipboardTextDataFormat.UnicodeText);
+        return Task.CompletedTask;
+    }
+}

@@ -195,7 +195,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            await EnsureServiceRunningAsync(showDialog: true);
+            await EnsureServiceRunningAsync(allowElevation: true);
             await RefreshAsync();
             try
             {
@@ -284,7 +284,7 @@ public partial class MainWindow : Window
             // was 5 seconds ago, the check is skipped.
             if (DateTimeOffset.UtcNow - _lastServiceStartCheck >= TimeSpan.FromSeconds(15))
             {
-                await EnsureServiceRunningAsync(showDialog: true);
+                await EnsureServiceRunningAsync(allowElevation: true);
             }
 
             await RefreshStatusAsync();
