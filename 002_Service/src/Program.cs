@@ -13,10 +13,13 @@ using RaldaTra.Service;
 var builder = Host.CreateApplicationBuilder(args);
 // Rooting configuration at AppContext.BaseDirectory makes appsettings.json resolve beside the
 // executable, whatever the working directory is. The file is optional, so a missing file leaves
-// every bound option at its default.
+// every bound option at its default. Environment variables and command-line settings are added
+// again after it, so they still override the file.
 builder.Configuration
     .SetBasePath(AppContext.BaseDirectory)
-    .AddJsonFile("appsettings.json", optional: true, reloadOnChange: true);
+    .AddJsonFile("appsettings.json", optional: true, reloadOnChange: true)
+    .AddEnvironmentVariables()
+    .AddCommandLine(args);
 
 var deploymentOptions = new DeploymentOptions();
 // DeploymentOptions is bound once into a plain instance and registered as that object, so a later

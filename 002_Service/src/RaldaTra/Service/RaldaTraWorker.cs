@@ -271,6 +271,7 @@ public sealed class RaldaTraWorker(
                                     // scanned 5, the published total is 8. When A's next cycle
                                     // scans 2, its entry is replaced and the total becomes 7.
                                     cycleResultsByEnvironment[environment.Id] = cycleResult;
+                                    statusSnapshotStore.UpdateEnvironmentPollCounts(environment.Id, cycleResult);
                                     statusSnapshotStore.UpdateDispatchSummary(new DispatchCyclePublication(
                                         0,
                                         null,
@@ -385,6 +386,7 @@ public sealed class RaldaTraWorker(
                                     : cycleResult.Succeeded;
                                 activityLog.WriteInformation($"[{environment.Id}] cycle complete, succeeded={pollSucceeded}, scan={cycleResult.OrdersScanned}, observed={cycleResult.ItemsObserved}, delivered={cycleResult.ItemsDelivered}, queue={cycleResult.QueueDepth}.");
                                 cycleResultsByEnvironment[environment.Id] = cycleResult;
+                                statusSnapshotStore.UpdateEnvironmentPollCounts(environment.Id, cycleResult);
                                 statusSnapshotStore.UpdateDispatchSummary(new DispatchCyclePublication(
                                     0,
                                     null,
