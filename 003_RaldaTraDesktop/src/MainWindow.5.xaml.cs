@@ -444,7 +444,7 @@ public partial class MainWindow : Window
     /// </summary>
     private TabItem BuildActivityTab()
     {
-        OrderLookupEnvironmentCombo = new ComboBox { MinWidth = 160 };
+        OrderLookupEnvironmentCombo = new ComboBox { MinWidth = 160, DisplayMemberPath = "DisplayName" };
         OrderLookupIdText = new TextBox { MinWidth = 160 };
         LoadOrderByIdButton = CreateButton("Load order", LoadOrderByIdButton_Click);
         CopyOrderJsonButton = CreateButton("Copy JSON", CopyOrderJsonButton_Click);
@@ -459,10 +459,12 @@ public partial class MainWindow : Window
         RecentOrdersGrid = new DataGrid { IsReadOnly = true, SelectionMode = DataGridSelectionMode.Single };
         // The template attaches ReplayOrderButton_Click to the button generated in every row.
         // Within a DataGrid row, that button's DataContext is the row's item.
-        RecentOrdersGrid.Columns.Add(new DataGridTemplateColumn { CellTemplate = CreateButtonTemplate("Replay", ReplayOrderButton_Click) });
+        RecentOrdersGrid.Columns.Add(new DataGridTemplateColumn { CellTemplate = CreateButtonTemplate("Replay", ReplayOrderButton_Click, new Binding()) });
         RecentOrdersGrid.SelectionChanged += RecentOrdersGrid_SelectionChanged;
 
         ReceiptPreviewToggle = new CheckBox { Content = "Show receipt preview" };
+        // The preview is optional: it shows only while the toggle is ticked.
+        ReceiptPreviewToggle.Click += (_, _) => ReceiptPreviewPanel.Visibility = ReceiptPreviewToggle.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
         ReplayOrderMetaText = new TextBlock { TextWrapping = TextWrapping.Wrap };
         ReceiptPreviewHeadingText = new TextBlock { FontWeight = FontWeights.SemiBold };
         ReceiptPreviewItems = new ItemsControl();
@@ -471,13 +473,14 @@ public partial class MainWindow : Window
         {
             BorderThickness = new Thickness(1),
             Padding = new Thickness(8),
+            Visibility = Visibility.Collapsed,
             Child = ReceiptPreviewScroll
         };
 
         ReplayItemsList = new ItemsControl { ItemTemplate = CreateReplayItemTemplate() };
         ReplayItemsScroll = new ScrollViewer { Content = ReplayItemsList };
 
-        ReplayTargetCombo = new ComboBox();
+        ReplayTargetCombo = new ComboBox { DisplayMemberPath = "DisplayText" };
         ReplayTargetCombo.SelectionChanged += ReplayTargetCombo_SelectionChanged;
         ReplaySelectedButton = CreateButton("Replay selected", ReplaySelectedButton_Click);
         ReplayControlsPanel = CreateStack(CreateCaption("Target"), ReplayTargetCombo, ReplaySelectedButton);
@@ -538,12 +541,12 @@ public partial class MainWindow : Window
         CloverDiagnosticsGrid = new DataGrid { IsReadOnly = true, SelectionMode = DataGridSelectionMode.Single };
         // Each generated row button calls TestCloverEnvironmentButton_Click; double-clicking the
         // grid raises a separate handler.
-        CloverDiagnosticsGrid.Columns.Add(new DataGridTemplateColumn { CellTemplate = CreateButtonTemplate("Test", TestCloverEnvironmentButton_Click) });
+        CloverDiagnosticsGrid.Columns.Add(new DataGridTemplateColumn { CellTemplate = CreateButtonTemplate("Test", TestCloverEnvironmentButton_Click, new Binding("Id")) });
         CloverDiagnosticsGrid.MouseDoubleClick += CloverDiagnosticsGrid_PreviewMouseLeftButtonUp;
         TestAllCloverButton = CreateButton("Test all", TestAllCloverButton_Click);
         CloverDiagnosticStatusText = new TextBlock { TextWrapping = TextWrapping.Wrap };
 
-        DiagnosticTargetCombo = new ComboBox { MinWidth = 160 };
+        DiagnosticTargetCombo = new ComboBox { MinWidth = 160, DisplayMemberPath = "DisplayText" };
         DiagnosticTargetCombo.SelectionChanged += DiagnosticTargetCombo_SelectionChanged;
         DiagnosticHostText = new TextBox { MinWidth = 160 };
         DiagnosticPortText = new TextBox { MinWidth = 60 };
@@ -580,7 +583,7 @@ public partial class MainWindow : Window
     /// </summary>
     private TabItem BuildEnvironmentsTab()
     {
-        EnvironmentList = new ListBox();
+        EnvironmentList = new ListBox { DisplayMemberPath = "DisplayName" };
         EnvironmentList.SelectionChanged += EnvironmentList_SelectionChanged;
         var listToolbar = CreateRow(
             CreateButton("New", NewEnvironmentButton_Click),
@@ -593,8 +596,10 @@ public partial class MainWindow : Window
         EnvironmentIdText = new TextBox();
         EnvironmentNameText = new TextBox();
         MerchantIdText = new TextBox();
-        CloverEnvironmentCombo = new ComboBox();
-        CloverAuthenticationModeCombo = new ComboBox();
+        // Index 0 and 1 are what the editor and save handler read: production or sandbox, merchant
+        // API token or OAuth, minutes or hours.
+        CloverEnvironmentCombo = new ComboBox { ItemsSource = new[] { "Production", "Sandbox" } };
+        CloverAuthenticationModeCombo = new ComboBox { ItemsSource = new[] { "Merchant API token", "OAuth" } };
         CloverAuthenticationModeCombo.SelectionChanged += CloverAuthenticationModeCombo_SelectionChanged;
         // These captions are created as fields, not through the string overload of AddFormRow, so
         // they remain reachable after the form is built.
@@ -610,14 +615,14 @@ public partial class MainWindow : Window
         EnvironmentEnabledCheck = new CheckBox();
         WebhookHostText = new TextBox();
         WebhookPortText = new TextBox();
-        WebhookModeCombo = new ComboBox();
+        WebhookModeCombo = new ComboBox { Items = { new ComboBoxItem { Content = DispatchDeliveryModes.RawTcp } } };
         WebhookEnabledCheck = new CheckBox();
         WebhookAuthorizationBox = new PasswordBox();
         WebhookVerificationBox = new PasswordBox();
         PollingIntervalText = new TextBox();
         SendDelayText = new TextBox();
         OrderLookbackText = new TextBox { MinWidth = 80 };
-        OrderLookbackUnitCombo = new ComboBox { MinWidth = 100 };
+        OrderLookbackUnitCombo = new ComboBox { MinWidth = 100, ItemsSource = new[] { "Minutes", "Hours" } };
         BootstrapWithoutSendCheck = new CheckBox();
         EnvironmentPollStatusText = new TextBlock { TextWrapping = TextWrapping.Wrap };
         EnvironmentRoutesSummaryText = new TextBlock { TextWrapping = TextWrapping.Wrap };
@@ -678,7 +683,7 @@ public partial class MainWindow : Window
     /// </summary>
     private TabItem BuildRoutingTab()
     {
-        RouteEnvironmentCombo = new ComboBox { MinWidth = 200 };
+        RouteEnvironmentCombo = new ComboBox { MinWidth = 200, DisplayMemberPath = "DisplayName" };
         RouteEnvironmentCombo.SelectionChanged += RouteEnvironmentCombo_SelectionChanged;
         var environmentRow = CreateRow(CreateCaption("Environment"), RouteEnvironmentCombo);
         DockPanel.SetDock(environmentRow, Dock.Top);
@@ -696,15 +701,21 @@ public partial class MainWindow : Window
         routeListPanel.Children.Add(routeListHeader);
         routeListPanel.Children.Add(RouteList);
 
-        RouteSourceCombo = new ComboBox();
+        // The selected value is the routing source the dispatch engine matches on.
+        RouteSourceCombo = new ComboBox
+        {
+            ItemsSource = new Dictionary<string, string> { ["auto"] = "Any", ["tag"] = "Label", ["category"] = "Category", ["all"] = "All items", ["legacy_bar"] = "Bar labels" },
+            SelectedValuePath = "Key",
+            DisplayMemberPath = "Value"
+        };
         RouteSourceCombo.SelectionChanged += RouteSourceCombo_SelectionChanged;
-        CloverLabelCombo = new ComboBox { MinWidth = 160 };
+        CloverLabelCombo = new ComboBox { MinWidth = 160, DisplayMemberPath = "DisplayText" };
         CloverLabelCombo.SelectionChanged += CloverLabelCombo_SelectionChanged;
         LoadCloverLabelsButton = CreateButton("Load labels", LoadCloverLabelsButton_Click);
         RouteLabelIdText = new TextBox();
         RouteLabelNameText = new TextBox();
         RouteEnabledCheck = new CheckBox();
-        RouteModeCombo = new ComboBox();
+        RouteModeCombo = new ComboBox { Items = { new ComboBoxItem { Content = "primary_with_failover" }, new ComboBoxItem { Content = "broadcast" } } };
         // MinHeight keeps the target grid visible even when it has no rows.
         TargetList = new DataGrid { IsReadOnly = true, SelectionMode = DataGridSelectionMode.Single, MinHeight = 120 };
         TargetNameText = new TextBox { MinWidth = 120 };
@@ -808,11 +819,12 @@ public partial class MainWindow : Window
         var toggle = new FrameworkElementFactory(typeof(CheckBox));
         toggle.SetBinding(ContentControl.ContentProperty, new Binding("DisplayName"));
         toggle.SetBinding(ToggleButton.IsCheckedProperty, new Binding("Enabled") { Mode = BindingMode.OneWay });
+        toggle.SetBinding(FrameworkElement.TagProperty, new Binding("Id"));
         toggle.AddHandler(ToggleButton.CheckedEvent, new RoutedEventHandler(OverviewEnvironmentToggle_Changed));
         toggle.AddHandler(ToggleButton.UncheckedEvent, new RoutedEventHandler(OverviewEnvironmentToggle_Changed));
 
         var status = new FrameworkElementFactory(typeof(TextBlock));
-        status.SetBinding(TextBlock.TextProperty, new Binding("Status"));
+        status.SetBinding(TextBlock.TextProperty, new Binding("StatusText"));
         status.SetValue(FrameworkElement.MarginProperty, new Thickness(24, 0, 0, 6));
 
         var panel = new FrameworkElementFactory(typeof(StackPanel));
@@ -822,14 +834,14 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// A path-less Binding makes the whole item the checkbox content. Nothing binds IsChecked, so
-    /// the ticked state exists only on the generated checkboxes, and ReplayItemSelectionChanged
-    /// runs on each tick and untick.
+    /// The checkbox shows the item's DisplayName and writes its ticked state back to IsSelected,
+    /// which the preview and replay read; ReplayItemSelectionChanged runs on each tick and untick.
     /// </summary>
     private DataTemplate CreateReplayItemTemplate()
     {
         var selection = new FrameworkElementFactory(typeof(CheckBox));
-        selection.SetBinding(ContentControl.ContentProperty, new Binding());
+        selection.SetBinding(ContentControl.ContentProperty, new Binding("DisplayName"));
+        selection.SetBinding(ToggleButton.IsCheckedProperty, new Binding("IsSelected") { Mode = BindingMode.TwoWay });
         selection.AddHandler(ToggleButton.CheckedEvent, new RoutedEventHandler(ReplayItemSelectionChanged));
         selection.AddHandler(ToggleButton.UncheckedEvent, new RoutedEventHandler(ReplayItemSelectionChanged));
         return new DataTemplate { VisualTree = selection };
@@ -837,12 +849,13 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Adding the handler on the factory attaches it to every button the template generates; within
-    /// each handler call, sender is that row's button.
+    /// each handler call, sender is that row's button, whose Tag carries what tag binds from the row.
     /// </summary>
-    private static DataTemplate CreateButtonTemplate(string content, RoutedEventHandler handler)
+    private static DataTemplate CreateButtonTemplate(string content, RoutedEventHandler handler, Binding tag)
     {
         var button = new FrameworkElementFactory(typeof(Button));
         button.SetValue(ContentControl.ContentProperty, content);
+        button.SetBinding(FrameworkElement.TagProperty, tag);
         button.AddHandler(ButtonBase.ClickEvent, handler);
         return new DataTemplate { VisualTree = button };
     }
