@@ -44,7 +44,7 @@ public sealed class RouteConfiguration
     public string RoutingSource { get; set; } = RoutingSources.Automatic;
     public List<string> AllowedLabels { get; set; } = [];
     public List<string> DeniedLabels { get; set; } = [];
-    public string Id { get; set; } = "";
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
     public bool Enabled { get; set; } = true;
     public string CloverLabelId { get; set; } = "";
     public string? CloverLabelName { get; set; }

@@ -54,6 +54,27 @@ public class DispatchTests : IDisposable
     }
 
     [Fact]
+    public async Task RoutesMadeWithoutAnIdEachSendToTheirOwnAppliance()
+    {
+        using var kitchen = new TestAppliance();
+        site.Environment.Routes =
+        [
+            new RouteConfiguration { CloverLabelId = "Kitchen", CloverLabelName = "Kitchen", RoutingSource = "tag", Targets = [new ApplianceTarget { Host = "127.0.0.1", Port = kitchen.Port }] },
+            new RouteConfiguration { CloverLabelId = "Bar", CloverLabelName = "Bar", RoutingSource = "tag", Targets = [new ApplianceTarget { Host = "127.0.0.1", Port = appliance.Port }] }
+        ];
+        var engine = await EngineAsync();
+        PublishOrder(printed: false);
+        await engine.RunAsync(site.Environment, canDeliver: true);
+        PublishOrder(printed: true);
+        await engine.RunAsync(site.Environment, canDeliver: true);
+
+        Assert.Equal((1, 1), (await kitchen.CountAfterAsync(1), await appliance.CountAfterAsync(1)));
+        Assert.Contains("Soup", kitchen.Tickets.Single());
+        Assert.DoesNotContain("Lager", kitchen.Tickets.Single());
+        Assert.Contains("2 x Lager", appliance.Tickets.Single());
+    }
+
+    [Fact]
     public async Task NothingIsSentWithoutDeliveryAuthorization()
     {
         var engine = await EngineAsync();
