@@ -467,7 +467,7 @@ public partial class MainWindow : Window
         ReceiptPreviewToggle.Click += (_, _) => ReceiptPreviewPanel.Visibility = ReceiptPreviewToggle.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
         ReplayOrderMetaText = new TextBlock { TextWrapping = TextWrapping.Wrap };
         ReceiptPreviewHeadingText = new TextBlock { FontWeight = FontWeights.SemiBold };
-        ReceiptPreviewItems = new ItemsControl();
+        ReceiptPreviewItems = new ItemsControl { ItemTemplate = CreateReceiptPreviewLineTemplate() };
         ReceiptPreviewScroll = new ScrollViewer { Content = CreateStack(ReceiptPreviewHeadingText, ReceiptPreviewItems) };
         ReceiptPreviewPanel = new Border
         {
@@ -845,6 +845,25 @@ public partial class MainWindow : Window
         selection.AddHandler(ToggleButton.CheckedEvent, new RoutedEventHandler(ReplayItemSelectionChanged));
         selection.AddHandler(ToggleButton.UncheckedEvent, new RoutedEventHandler(ReplayItemSelectionChanged));
         return new DataTemplate { VisualTree = selection };
+    }
+
+    /// <summary>
+    /// One receipt line: the quantity in a fixed-width column (empty on a modifier line), then the name.
+    /// </summary>
+    private static DataTemplate CreateReceiptPreviewLineTemplate()
+    {
+        var quantity = new FrameworkElementFactory(typeof(TextBlock));
+        quantity.SetBinding(TextBlock.TextProperty, new Binding("QuantityText"));
+        quantity.SetValue(FrameworkElement.WidthProperty, 32.0);
+
+        var name = new FrameworkElementFactory(typeof(TextBlock));
+        name.SetBinding(TextBlock.TextProperty, new Binding("Name"));
+
+        var line = new FrameworkElementFactory(typeof(StackPanel));
+        line.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        line.AppendChild(quantity);
+        line.AppendChild(name);
+        return new DataTemplate { VisualTree = line };
     }
 
     /// <summary>
