@@ -704,7 +704,7 @@ public partial class MainWindow : Window
         // The selected value is the routing source the dispatch engine matches on.
         RouteSourceCombo = new ComboBox
         {
-            ItemsSource = new Dictionary<string, string> { ["auto"] = "Any", ["tag"] = "Label", ["category"] = "Category", ["all"] = "All items", ["legacy_bar"] = "Bar labels" },
+            ItemsSource = new Dictionary<string, string> { [RoutingSources.Automatic] = "Any", ["tag"] = "Label", ["category"] = "Category", ["all"] = "All items", ["legacy_bar"] = "Bar labels" },
             SelectedValuePath = "Key",
             DisplayMemberPath = "Value"
         };
