@@ -3,7 +3,7 @@
  * and category names used for routing. Both paths get a token from CloverAccessTokenProvider and
  * send authenticated GETs through SendAsync. On a 401 they retry once with a forced refresh when
  * the environment holds a refreshable OAuth pair. TestConnectionAsync turns every outcome except
- * cancellation into a CloverConnectionTestResult. GetRoutingLabelsAsync throws only when no label
+ * the caller's cancellation into a CloverConnectionTestResult. GetRoutingLabelsAsync throws only when no label
  * was read and at least one collection failed.
  */
 using System.Diagnostics;
@@ -110,10 +110,10 @@ public sealed class CloverMetadataClient
                 exception.StatusCode?.ToString() ?? "",
                 exception.ResponseBody);
         }
-        catch (Exception exception) when (exception is not OperationCanceledException)
+        catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
-            // Network errors, a missing stored token and a bad base URL all become a failure with
-            // no status code. The filter lets cancellation propagate to the caller.
+            // Network errors, timeouts, a missing stored token and a bad base URL all become a
+            // failure with no status code. The filter lets the caller's cancellation propagate.
             timer.Stop();
             return new CloverConnectionTestResult(
                 false,
@@ -137,7 +137,7 @@ public sealed class CloverMetadataClient
     /// <summary>
     /// Each collection is loaded separately, so a failing categories call still returns tags and
     /// vice versa. When nothing was read and something failed, the first error becomes the inner
-    /// exception. Cancellation is not caught and propagates.
+    /// exception. The caller's cancellation is not caught and propagates; a timeout is an error.
     /// </summary>
     public async Task<IReadOnlyList<CloverRoutingLabel>> GetRoutingLabelsAsync(
         EnvironmentConfiguration environment,
@@ -156,7 +156,7 @@ public sealed class CloverMetadataClient
             {
                 results.AddRange(await GetCollectionAsync(environment, collection.Item1, collection.Item2, cancellationToken));
             }
-            catch (Exception exception) when (exception is not OperationCanceledException)
+            catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
             {
                 errors.Add(exception);
             }

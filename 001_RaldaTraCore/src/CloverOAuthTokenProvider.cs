@@ -421,12 +421,12 @@ public sealed class CloverAccessTokenProvider
     }
 
     /// <summary>
-    /// Returns the value only when it is a JSON number that fits in a long integer. Strings,
+    /// Returns the value only when it is a JSON number that fits in a long integer. Strings, nulls,
     /// fractions and absent properties give null.
     /// </summary>
     private static long? ReadUnix(JsonElement root, string name)
     {
-        return root.TryGetProperty(name, out var value) && value.TryGetInt64(out var seconds)
+        return root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var seconds)
             ? seconds
             : null;
     }

@@ -1,3 +1,4 @@
+using System.Net;
 using RaldaTra.Core;
 using Xunit;
 
@@ -35,5 +36,29 @@ public class CloverMetadataTests
 
         Assert.Equal((false, 401), (result.Success, result.HttpStatusCode));
         await Assert.ThrowsAsync<InvalidOperationException>(() => client.GetRoutingLabelsAsync(site.Environment));
+    }
+
+    [Fact]
+    public async Task TimedOutRequestFailsTheTestAndLabelsThrow()
+    {
+        var client = new CloverMetadataClient(new HttpClient(new Unanswered()) { Timeout = TimeSpan.FromMilliseconds(100) }, await site.TokensAsync());
+
+        Assert.False((await client.TestConnectionAsync(site.Environment)).Success);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => client.GetRoutingLabelsAsync(site.Environment));
+    }
+
+    [Fact]
+    public async Task RefreshSavesTheNewPairWhenExpirationsAreNotNumbers()
+    {
+        site.Environment.CloverOAuthClientId = "client";
+        site.Environment.CloverOAuthTokenSecretRef = "clover.bar.oauth";
+        await site.Secrets.SetAsync("clover.bar.oauth", """{"accessToken":"old","refreshToken":"r1"}""");
+        var tokens = new CloverAccessTokenProvider(new HttpClient(new Answers(_ => new HttpResponseMessage(HttpStatusCode.OK)
+        {
+            Content = new StringContent("""{"access_token":"new","refresh_token":"r2","access_token_expiration":"1900000000","refresh_token_expiration":null}""")
+        })), site.Secrets, site.Paths);
+
+        Assert.Equal("new", await tokens.GetAccessTokenAsync(site.Environment, forceRefresh: true));
+        Assert.Contains("\"r2\"", await site.Secrets.GetAsync("clover.bar.oauth"));
     }
 }
