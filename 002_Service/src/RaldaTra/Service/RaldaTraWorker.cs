@@ -57,7 +57,7 @@ public sealed class RaldaTraWorker(
         // environment's entry, and the published totals are sums across all entries.
         var cycleResultsByEnvironment = new Dictionary<string, DispatchCycleResult>(StringComparer.OrdinalIgnoreCase);
         var pollStatusesByEnvironment = statusSnapshotStore.PollStatuses;
-        var backoffUntilByEnvironment = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        var backoffUntilByEnvironment = new Dictionary<string, (int Failures, long Until)>(StringComparer.OrdinalIgnoreCase);
         // Set when the desktop asks for an update check; cleared once the desktop has an answer.
         var updateCheckRequested = false;
         while (!stoppingToken.IsCancellationRequested)
@@ -244,7 +244,7 @@ public sealed class RaldaTraWorker(
                                     continue;
                                 }
 
-                                if (backoffUntilByEnvironment.TryGetValue(environment.Id, out var backoffUntil) && backoffUntil > now.ToUnixTimeSeconds())
+                                if (backoffUntilByEnvironment.TryGetValue(environment.Id, out var backoff) && backoff.Until > now.ToUnixTimeSeconds())
                                 {
                                     continue;
                                 }
@@ -304,11 +304,13 @@ public sealed class RaldaTraWorker(
                                         {
                                             // The entry counts consecutive RetryOperation outcomes
                                             // for the environment: no entry becomes 1, and 1
-                                            // becomes 2. A successful cycle removes the entry.
+                                            // becomes 2. The cached branch then skips the
+                                            // environment for that many poll intervals, counted in
+                                            // Unix seconds. A successful cycle removes the entry.
                                             var safetyFailureCount = backoffUntilByEnvironment.TryGetValue(environment.Id, out var currentFailures)
-                                                ? currentFailures + 1
+                                                ? currentFailures.Failures + 1
                                                 : 1;
-                                            backoffUntilByEnvironment[environment.Id] = safetyFailureCount;
+                                            backoffUntilByEnvironment[environment.Id] = (safetyFailureCount, DateTimeOffset.UtcNow.ToUnixTimeSeconds() + safetyFailureCount * (long)dispatchPollInterval.TotalSeconds);
                                         }
                                         else if (cycleResult.SafetyDecision == DeliverySafetyDecisionKind.VerificationPending)
                                         {
@@ -410,9 +412,9 @@ public sealed class RaldaTraWorker(
                                     else if (cycleResult.SafetyDecision == DeliverySafetyDecisionKind.RetryOperation)
                                     {
                                         var safetyFailureCount = backoffUntilByEnvironment.TryGetValue(environment.Id, out var currentFailures)
-                                            ? currentFailures + 1
+                                            ? currentFailures.Failures + 1
                                             : 1;
-                                        backoffUntilByEnvironment[environment.Id] = safetyFailureCount;
+                                        backoffUntilByEnvironment[environment.Id] = (safetyFailureCount, DateTimeOffset.UtcNow.ToUnixTimeSeconds() + safetyFailureCount * (long)dispatchPollInterval.TotalSeconds);
                                     }
                                     else if (cycleResult.SafetyDecision == DeliverySafetyDecisionKind.VerificationPending)
                                     {
