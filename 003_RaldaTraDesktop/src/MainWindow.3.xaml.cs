@@ -164,7 +164,8 @@ public partial class MainWindow
         // replaced.
         var selectedKey = _selectedRecentOrder?.Key;
         var rows = new List<RecentOrderRow>();
-        foreach (var environment in _configuration.Environments)
+        string? unavailableText = null;
+        foreach (var environment in _configuration.Environments.ToList())
         {
             try
             {
@@ -178,7 +179,7 @@ public partial class MainWindow
             }
             catch (Exception exception) when (exception is IOException or JsonException)
             {
-                ReplayStatusText.Text = $"Order history for {environment.DisplayName} is temporarily unavailable.";
+                unavailableText = ReplayStatusText.Text = $"Order history for {environment.DisplayName} is temporarily unavailable.";
             }
         }
 
@@ -223,8 +224,9 @@ public partial class MainWindow
         }
 
         // Called explicitly because the SelectionChanged handler was suppressed while the
-        // selection was set.
+        // selection was set. It clears the status text, so an unavailable message is shown again.
         PopulateReplayOrder(selected);
+        ReplayStatusText.Text = unavailableText ?? ReplayStatusText.Text;
     }
 
     private async void RefreshOrdersButton_Click(object sender, RoutedEventArgs e) => await RefreshOrderHistoryAsync();

@@ -167,9 +167,10 @@ public partial class MainWindow : Window
 
         try
         {
-            // Tests run one after another with a one-second pause between them; a non-access
-            // exception thrown by a test ends the loop without the completion message.
-            foreach (var environment in _configuration.Environments)
+            // Tests run one after another with a one-second pause between them, over a copy of the
+            // list, so an environment saved or deleted meanwhile does not break the loop; a
+            // non-access exception thrown by a test ends the loop without the completion message.
+            foreach (var environment in _configuration.Environments.ToList())
             {
                 await TestCloverEnvironmentAsync(environment.Id, requestElevation: false);
                 await Task.Delay(TimeSpan.FromSeconds(1));
@@ -566,7 +567,7 @@ public partial class MainWindow : Window
             await SetSecretIfProvidedAsync(environment.Webhook.VerificationSecretRef, WebhookVerificationBox.Password);
 
             // A new environment joins the configuration only after its credentials were stored
-            // without an exception.
+            // without an exception, and the catches below take it out again if the save fails.
             if (isNew)
             {
                 _configuration.Environments.Add(environment);
@@ -584,10 +585,12 @@ public partial class MainWindow : Window
             // This specific catch comes before the general one so that access denial gets the
             // administrator message instead of the raw exception text.
             EnvironmentSaveStatusText.Text = "Credential changes require running the desktop app as an administrator.";
+            if (isNew) _configuration.Environments.Remove(environment);
         }
         catch (Exception exception)
         {
             EnvironmentSaveStatusText.Text = "Could not save: " + exception.Message;
+            if (isNew) _configuration.Environments.Remove(environment);
         }
     }
 

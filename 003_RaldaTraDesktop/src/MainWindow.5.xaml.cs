@@ -216,11 +216,15 @@ public partial class MainWindow : Window
     /// </summary>
     private async void RefreshButton_Click(object sender, RoutedEventArgs e)
     {
-        // Ignores clicks while an earlier update check is still being monitored.
+        // Ignores clicks while an earlier update check is still being monitored. The button is
+        // disabled at once, so a second click during the service start or status reload is not
+        // taken either.
         if (_updateLifecycleInProgress)
         {
             return;
         }
+
+        RefreshButton.IsEnabled = false;
 
         try
         {

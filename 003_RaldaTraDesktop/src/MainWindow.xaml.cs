@@ -3,8 +3,9 @@
  * timers: a 3-second status poll and a 250 ms update-progress poll. InitializeAsync runs its
  * startup sequence only once, and it starts both timers even if that sequence fails. The progress
  * poll sets _updateLifecycleInProgress while an update is recent and active, and clears it once a
- * recent terminal stage arrives. The status poll stays idle while that flag is set. Each async
- * tick handler has its own in-progress flag, so a slow tick is not overlapped by the next one.
+ * terminal stage arrives or the active stage goes stale. The status poll stays idle while that flag
+ * is set. Each async tick handler has its own in-progress flag, so a slow tick is not overlapped by
+ * the next one.
  */
 using System.IO;
 using System.Net.Http;
@@ -398,8 +399,8 @@ public partial class MainWindow : Window
         }
 
         var age = DateTimeOffset.UtcNow - progress.UpdatedAtUtc;
-        // An active stage older than 15 minutes is treated as stale. It matches neither terminal
-        // branch below, so it changes nothing.
+        // An active stage older than 15 minutes is treated as stale: outside a requested check it
+        // only ends a lifecycle still shown, as a terminal stage read late does.
         if (UpdateStages.IsActive(progress.Stage) && age <= TimeSpan.FromMinutes(15))
         {
             _updateLifecycleInProgress = true;
@@ -422,6 +423,13 @@ public partial class MainWindow : Window
         else if (UpdateStages.IsTerminal(progress.Stage) && age <= TimeSpan.FromSeconds(10))
         {
             HeaderSubtitleText.Text = progress.Message;
+            RefreshButton.Content = "Refresh";
+            RefreshButton.IsEnabled = true;
+            _updateLifecycleInProgress = false;
+        }
+        else if (_updateLifecycleInProgress && _updateRequestStartedUtc is null)
+        {
+            HeaderSubtitleText.Text = DefaultHeaderSubtitle;
             RefreshButton.Content = "Refresh";
             RefreshButton.IsEnabled = true;
             _updateLifecycleInProgress = false;
