@@ -3,8 +3,8 @@
  * and category names used for routing. Both paths get a token from CloverAccessTokenProvider and
  * send authenticated GETs through SendAsync. On a 401 they retry once with a forced refresh when
  * the environment holds a refreshable OAuth pair. TestConnectionAsync turns every outcome except
- * the caller's cancellation into a CloverConnectionTestResult. GetRoutingLabelsAsync throws only when no label
- * was read and at least one collection failed.
+ * the caller's cancellation into a CloverConnectionTestResult. GetRoutingLabelsAsync throws only
+ * when no label was read and at least one collection failed.
  */
 using System.Diagnostics;
 using System.Net;
