@@ -430,9 +430,7 @@ public partial class MainWindow : Window
         else if (_updateLifecycleInProgress && _updateRequestStartedUtc is null)
         {
             HeaderSubtitleText.Text = DefaultHeaderSubtitle;
-            RefreshButton.Content = "Refresh";
-            RefreshButton.IsEnabled = true;
-            _updateLifecycleInProgress = false;
+            ResetUpdateRequestState();
         }
         else if (UpdateStages.IsTerminal(progress.Stage) &&
                  string.Equals(HeaderSubtitleText.Text, progress.Message, StringComparison.Ordinal))
