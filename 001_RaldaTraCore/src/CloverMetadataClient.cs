@@ -188,12 +188,12 @@ public sealed class CloverMetadataClient
         // Tags are requested with printers expanded so ReadRoutingLabels can tell printer-linked
         // tags apart. Each collection is fetched with one request using limit=1000, and no further
         // pages are requested.
-        var referenceFields = collection == "tags"
+        var query = collection == "tags"
             ? "?limit=1000&expand=printers"
             : "?limit=1000";
         var uri = new Uri(
             new Uri(environment.CloverBaseUrl.TrimEnd('/')),
-            $"/v3/merchants/{Uri.EscapeDataString(environment.CloverMerchantId)}/{collection}{referenceFields}");
+            $"/v3/merchants/{Uri.EscapeDataString(environment.CloverMerchantId)}/{collection}{query}");
         // A token is requested per collection, so loading both collections calls the provider
         // twice.
         var token = await _tokenProvider.GetAccessTokenAsync(environment, cancellationToken: cancellationToken);

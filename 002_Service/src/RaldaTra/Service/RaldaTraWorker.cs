@@ -324,7 +324,7 @@ public sealed class RaldaTraWorker(
                                     var periodicResultCounts = new[]
                                     {
                                         cycleResult.BootstrapMember, cycleResult.BootstrapMaterialized,
-                                        cycleResult.BootstrapSkippedAlreadyPresent, cycleResult.BootstrapeSkippedSupersededAfterRecovery,
+                                        cycleResult.BootstrapSkippedAlreadyPresent, cycleResult.BootstrapSkippedSupersededAfterRecovery,
                                         cycleResult.ValidationFailures + cycleResult.ValidationRetryableFailures,
                                         cycleResult.ValidationSucceeded + cycleResult.ValidationSkippedByPause,
                                         cycleResult.DiscoveryFailures + cycleResult.DiscoveryRetryableFailures,
@@ -425,7 +425,7 @@ public sealed class RaldaTraWorker(
                                 var startupResultCounts = new[]
                                 {
                                     cycleResult.BootstrapMember, cycleResult.BootstrapMaterialized,
-                                    cycleResult.BootstrapSkippedAlreadyPresent, cycleResult.BootstrapeSkippedSupersededAfterRecovery,
+                                    cycleResult.BootstrapSkippedAlreadyPresent, cycleResult.BootstrapSkippedSupersededAfterRecovery,
                                     cycleResult.ValidationFailures + cycleResult.ValidationRetryableFailures,
                                     cycleResult.ValidationSucceeded + cycleResult.ValidationSkippedByPause,
                                     cycleResult.DiscoveryFailures + cycleResult.DiscoveryRetryableFailures,
