@@ -173,10 +173,9 @@ public sealed class CloverDispatchEngine
         // State lives in one JSON file per environment, and a missing file yields a new default
         // state.
         string statePath = paths.EnvironmentStatePath(environment.Id);
-        EnvironmentDispatchState? loadedState = await JsonFiles.ReadAsync<EnvironmentDispatchState>(
+        EnvironmentDispatchState state = await JsonFiles.ReadAsync<EnvironmentDispatchState>(
             statePath,
-            cancellationToken);
-        EnvironmentDispatchState state = loadedState ?? new EnvironmentDispatchState();
+            cancellationToken) ?? new EnvironmentDispatchState();
         DispatchDeduplicationArchive deduplication = new(statePath);
         // Every line already waiting in the queue is forced into PrintedMemory, so a poll in this
         // cycle cannot queue it a second time even if PrintedMemory held no entry for it.
@@ -262,7 +261,6 @@ public sealed class CloverDispatchEngine
                 // version reports it printed, it is routed once and stored as true below.
                 if (printedFlag && !localPrintedMemory)
                 {
-                    GetRoutingValues(lineItem);
                     List<RouteConfiguration> routes = FindRoutes(environment, lineItem);
                     if (routes.Count == 0)
                     {
@@ -874,7 +872,7 @@ public sealed class CloverDispatchEngine
     private static DeliveryQueueEntry CreateQueueEntry(JsonElement order, RouteConfiguration route)
     {
         var orderId = ReadString(order, "id") ?? "unknown";
-        var entry = new DeliveryQueueEntry
+        return new DeliveryQueueEntry
         {
             Key = $"{orderId}:{route.Id}:{Guid.NewGuid():N}",
             RouteId = route.Id,
@@ -886,7 +884,6 @@ public sealed class CloverDispatchEngine
             Heading = ReadString(order, "title", "note") ?? "Order " + orderId,
             QueuedAtUtc = DateTimeOffset.UtcNow
         };
-        return entry;
     }
 
     /// <summary>
@@ -948,7 +945,7 @@ public sealed class CloverDispatchEngine
 
         List<string> values = GetRoutingValues(
             lineItem,
-            source == "legacy_bar" ? "auto" : source);
+            source == "legacy_bar" ? RoutingSources.Automatic : source);
         if (source == "legacy_bar")
         {
             return route.AllowedLabels.Any(label => Matches(values, label)) &&
@@ -998,7 +995,7 @@ public sealed class CloverDispatchEngine
     /// Values are deduplicated ignoring case. Source 'category' or 'tag' narrows what is collected;
     /// any other value, including 'auto', collects both kinds.
     /// </summary>
-    private static List<string> GetRoutingValues(JsonElement lineItem, string source = "auto")
+    private static List<string> GetRoutingValues(JsonElement lineItem, string source = RoutingSources.Automatic)
     {
         var values = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         CollectRoutingValues(lineItem, false, values, source);

@@ -33,7 +33,7 @@ public sealed class EnvironmentConfiguration
     public string CloverOAuthTokenSecretRef { get; set; } = "";
     public string AutoPauseReason { get; set; } = "";
     public int PollingIntervalSeconds { get; set; } = 10;
-    public int OrderLookbackMinutes { get; set; } = 120;
+    public int OrderLookbackMinutes { get; set; } = CloverPollingPolicy.DefaultLookbackMinutes;
     public int SendDelaySeconds { get; set; } = 5;
     public bool BootstrapWithoutSend { get; set; } = true;
     public WebhookConfiguration Webhook { get; set; } = new();

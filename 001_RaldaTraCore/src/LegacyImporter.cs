@@ -83,7 +83,7 @@ public sealed class LegacyImporter(LocalPaths paths, ConfigurationStore configur
         var baseUrl = enabled ? FirstNonEmpty(GetString(source, "base_url"), GetString(root, "base_url")) : GetString(source, "base_url");
         // With no base URL, the host is chosen from the id: an id containing "sandbox" in any case
         // gets the sandbox API host, and any other id gets the production host.
-        if (string.IsNullOrWhiteSpace(baseUrl)) baseUrl = id.Contains("sandbox", StringComparison.OrdinalIgnoreCase) ? "https://apisandbox.dev.clover.com" : "https://api.clover.com";
+        if (string.IsNullOrWhiteSpace(baseUrl)) baseUrl = id.Contains("sandbox", StringComparison.OrdinalIgnoreCase) ? CloverApiEnvironments.SandboxUrl : CloverApiEnvironments.ProductionUrl;
 
         // Polling interval is the first positive of profile, root and 10, clamped to 5..300, so 2
         // becomes 5 and 600 becomes 300. Send delay may be 0, so it uses nullable reads: a profile
@@ -145,7 +145,7 @@ public sealed class LegacyImporter(LocalPaths paths, ConfigurationStore configur
             Enabled = GetBoolean(sourceWebhook, "enabled", useRootFallback ? GetBoolean(rootWebhook, "enabled", true) : true),
             Host = host,
             Port = port,
-            DeliveryMode = useRootFallback ? FirstNonEmpty(GetString(sourceWebhook, "delivery_mode"), GetString(rootWebhook, "delivery_mode"), "raw_tcp") : FirstNonEmpty(GetString(sourceWebhook, "delivery_mode"), "raw_tcp"),
+            DeliveryMode = useRootFallback ? FirstNonEmpty(GetString(sourceWebhook, "delivery_mode"), GetString(rootWebhook, "delivery_mode"), DispatchDeliveryModes.RawTcp) : FirstNonEmpty(GetString(sourceWebhook, "delivery_mode"), DispatchDeliveryModes.RawTcp),
             AuthorizationSecretRef = $"clover.{environmentId}.webhook-auth",
             VerificationSecretRef = $"clover.{environmentId}.verification-secret"
         };

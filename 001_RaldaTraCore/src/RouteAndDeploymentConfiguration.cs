@@ -12,7 +12,7 @@ public sealed class WebhookConfiguration
     public bool Enabled { get; set; }
     public string Host { get; set; } = "";
     public int Port { get; set; }
-    public string DeliveryMode { get; set; } = "raw_tcp";
+    public string DeliveryMode { get; set; } = DispatchDeliveryModes.RawTcp;
     public string AuthorizationSecretRef { get; set; } = "";
     public string VerificationSecretRef { get; set; } = "";
 }
@@ -37,7 +37,7 @@ public sealed class RouteConfiguration
 
     [JsonIgnore]
     public string EffectiveRoutingSource => CloverLabelId == "*"
-        && RoutingSource == "auto"
+        && RoutingSource == RoutingSources.Automatic
         ? "legacy_bar"
         : RoutingSource;
 
