@@ -577,12 +577,12 @@ public sealed class RaldaTraWorker(
                             // The path is derived from the app MSI path by replacing ".msi" with
                             // ".ifm". Example: C:\App\app.msi becomes C:\App\app.ifm. Every
                             // occurrence in the path is replaced.
-                            var notOlderThan = localPaths.GetAppMsiPath().Replace(".msi", ".ifm");
+                            var installedVersionPath = localPaths.GetAppMsiPath().Replace(".msi", ".ifm");
                             // When the manifest sets MinimumSafeFrom and that file is missing, the
                             // pass takes no update action and logs nothing.
-                            if (manifest.MinimumSafeFrom is null || File.Exists(notOlderThan))
+                            if (manifest.MinimumSafeFrom is null || File.Exists(installedVersionPath))
                             {
-                                var updateDecision = manifest.GetUpdateDecision(notOlderThan);
+                                var updateDecision = manifest.GetUpdateDecision(installedVersionPath);
                                 if (updateDecision == ReleaseUpdateDecision.NoUpdateAvailable)
                                 {
                                     activityLog.WriteInformation($"No package update needed. Current app version matches manifest `{manifest.Version}` ({manifest.BuildStamp}).");
