@@ -325,18 +325,18 @@ public partial class MainWindow : Window
         // Index 1 means sandbox and index 0 means any other base URL; the auth combo uses index 1
         // for "oauth" and 0 for anything else.
         CloverEnvironmentCombo.SelectedIndex = CloverApiEnvironments.IsSandbox(environment.CloverBaseUrl) ? 1 : 0;
-        CloverAuthenticationModeCombo.SelectedIndex = CloverAuthenticationModes.Resolve(environment) == "oauth" ? 1 : 0;
+        CloverAuthenticationModeCombo.SelectedIndex = CloverAuthenticationModes.Resolve(environment) == CloverAuthenticationModes.OAuth ? 1 : 0;
         CloverClientIdText.Text = environment.CloverOAuthClientId;
         EnvironmentEnabledCheck.IsChecked = environment.Enabled;
         WebhookHostText.Text = environment.Webhook.Host;
         WebhookPortText.Text = environment.Webhook.Port.ToString();
-        SetComboValue(WebhookModeCombo, environment.Webhook.DeliveryMode, "raw_tcp");
+        SetComboValue(WebhookModeCombo, environment.Webhook.DeliveryMode, DispatchDeliveryModes.RawTcp);
         WebhookEnabledCheck.IsChecked = environment.Webhook.Enabled;
         PollingIntervalText.Text = environment.PollingIntervalSeconds.ToString();
         // Example: 0 becomes 120, shown as 2 hours; 90 stays 90 minutes; 3 is clamped to 5
         // minutes; 20000 is clamped to 10080, shown as 168 hours. Whole hours of 60 minutes or
         // more are shown in hours, everything else in minutes.
-        var lookbackMinutes = Math.Clamp(environment.OrderLookbackMinutes <= 0 ? 120 : environment.OrderLookbackMinutes, 5, 10080);
+        var lookbackMinutes = Math.Clamp(environment.OrderLookbackMinutes <= 0 ? CloverPollingPolicy.DefaultLookbackMinutes : environment.OrderLookbackMinutes, CloverPollingPolicy.MinimumLookbackMinutes, CloverPollingPolicy.MaximumLookbackMinutes);
         var preferHours = lookbackMinutes >= 60 && lookbackMinutes % 60 == 0;
         OrderLookbackText.Text = (preferHours ? lookbackMinutes / 60 : lookbackMinutes).ToString();
         OrderLookbackUnitCombo.SelectedIndex = preferHours ? 1 : 0;

@@ -319,7 +319,7 @@ public partial class MainWindow : Window
     }
 
     // ===== Environment selection =====
-    private async void EnvironmentList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    private void EnvironmentList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // Returns early while another handler is loading the editor, so setting
         // `RouteEnvironmentCombo.SelectedItem` below does not loop back through the route combo's
@@ -337,7 +337,6 @@ public partial class MainWindow : Window
         BindRoutes(_editingEnvironment, null);
         PopulateEnvironmentEditor(_editingEnvironment);
         _loadingEditor = false;
-        await Task.CompletedTask;
     }
 
     /// <summary>
@@ -460,7 +459,7 @@ public partial class MainWindow : Window
             : lookbackValue;
         // The range is 5 to 10,080 minutes (168 hours): 2 minutes and 200 hours (12,000 minutes)
         // are both rejected, which also keeps the later cast to int exact.
-        if (lookbackMinutes is < 5 or > 10_080)
+        if (lookbackMinutes is < CloverPollingPolicy.MinimumLookbackMinutes or > CloverPollingPolicy.MaximumLookbackMinutes)
         {
             EnvironmentSaveStatusText.Text = "Order lookback must be between 5 minutes and 168 hours.";
             return;
@@ -468,8 +467,8 @@ public partial class MainWindow : Window
 
         // Combo index 1 selects the sandbox base URL and OAuth mode; any other index selects the
         // production URL and merchant API token mode.
-        var cloverBaseUrl = CloverEnvironmentCombo.SelectedIndex == 1 ? "https://apisandbox.dev.clover.com" : "https://api.clover.com";
-        var authenticationMode = CloverAuthenticationModeCombo.SelectedIndex == 1 ? "oauth" : "merchant_api_token";
+        var cloverBaseUrl = CloverEnvironmentCombo.SelectedIndex == 1 ? CloverApiEnvironments.SandboxUrl : CloverApiEnvironments.ProductionUrl;
+        var authenticationMode = CloverAuthenticationModeCombo.SelectedIndex == 1 ? CloverAuthenticationModes.OAuth : CloverAuthenticationModes.MerchantApiToken;
         if (EnvironmentEnabledCheck.IsChecked == true && string.IsNullOrWhiteSpace(MerchantIdText.Text))
         {
             EnvironmentSaveStatusText.Text = "An enabled environment requires a Clover merchant ID.";
@@ -525,7 +524,7 @@ public partial class MainWindow : Window
         environment.Webhook.Enabled = WebhookEnabledCheck.IsChecked == true;
         environment.Webhook.Host = WebhookHostText.Text.Trim();
         environment.Webhook.Port = port;
-        environment.Webhook.DeliveryMode = GetComboValue(WebhookModeCombo, "raw_tcp");
+        environment.Webhook.DeliveryMode = GetComboValue(WebhookModeCombo, DispatchDeliveryModes.RawTcp);
         environment.Webhook.AuthorizationSecretRef = string.IsNullOrWhiteSpace(environment.Webhook.AuthorizationSecretRef)
             ? "clover." + id + ".webhook-auth"
             : environment.Webhook.AuthorizationSecretRef;
@@ -536,7 +535,7 @@ public partial class MainWindow : Window
         try
         {
             // In OAuth mode, entering either token requires a Client ID.
-            if (authenticationMode == "oauth" &&
+            if (authenticationMode == CloverAuthenticationModes.OAuth &&
                 (!string.IsNullOrWhiteSpace(MerchantTokenBox.Password) ||
                 !string.IsNullOrWhiteSpace(CloverRefreshTokenBox.Password)) &&
                 string.IsNullOrWhiteSpace(environment.CloverOAuthClientId))
@@ -548,7 +547,7 @@ public partial class MainWindow : Window
             // An access token entered without a refresh token is accepted only when the token
             // provider reports that a refreshable OAuth pair is already stored for the
             // environment.
-            if (authenticationMode == "oauth" &&
+            if (authenticationMode == CloverAuthenticationModes.OAuth &&
                 !string.IsNullOrWhiteSpace(MerchantTokenBox.Password) &&
                 string.IsNullOrWhiteSpace(CloverRefreshTokenBox.Password) &&
                 !await _cloverTokenProvider.HasRefreshableOAuthAsync(environment))
@@ -595,7 +594,7 @@ public partial class MainWindow : Window
     }
 
     // ===== Route selection =====
-    private async void RouteEnvironmentCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    private void RouteEnvironmentCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // Mirrors the environment list handler: the flag blocks re-entry while
         // `EnvironmentList.SelectedItem` is set, so the two selectors stay in sync without
@@ -612,7 +611,6 @@ public partial class MainWindow : Window
         BindRoutes(environment, null);
         PopulateEnvironmentEditor(environment);
         _loadingEditor = false;
-        await Task.CompletedTask;
     }
 
     /// <summary>
@@ -722,7 +720,7 @@ public partial class MainWindow : Window
         }
 
         // No selected value is treated as "auto", which lists every loaded label.
-        var source = RouteSourceCombo.SelectedValue as string ?? "auto";
+        var source = RouteSourceCombo.SelectedValue as string ?? RoutingSources.Automatic;
         if (RouteLabelIdText is not null && RouteLabelNameText is not null)
         {
             // "all" and "legacy_bar" are built-in sources: the ID field is locked to "*" and the
@@ -745,7 +743,7 @@ public partial class MainWindow : Window
         // "auto" keeps every label, "category" keeps labels whose `Source` is exactly "Category",
         // and any other source, such as "tag", keeps the rest.
         CloverLabelCombo.ItemsSource = _routingLabels
-            .Where(label => source == "auto" || ((source == "category") == string.Equals(label.Source, "Category", StringComparison.Ordinal)))
+            .Where(label => source == RoutingSources.Automatic || ((source == "category") == string.Equals(label.Source, "Category", StringComparison.Ordinal)))
             .ToList();
     }
 

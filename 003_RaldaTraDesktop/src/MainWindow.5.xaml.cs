@@ -303,12 +303,9 @@ public partial class MainWindow : Window
                     // Keep the transient success/failure notice visible long enough for
                     // the operator to read it before Refresh returns to its normal state.
                     await Task.Delay(TimeSpan.FromSeconds(4));
-                    // Same reset as ResetUpdateRequestState plus restoring the default subtitle;
-                    // status is then reloaded so the header reflects the outcome.
-                    _updateLifecycleInProgress = false;
-                    _updateRequestStartedUtc = null;
-                    RefreshButton.IsEnabled = true;
-                    RefreshButton.Content = "Refresh";
+                    // Resets the request state and restores the default subtitle; status is then
+                    // reloaded so the header reflects the outcome.
+                    ResetUpdateRequestState();
                     HeaderSubtitleText.Text = DefaultHeaderSubtitle;
                     await RefreshStatusAsync();
                     return;
@@ -1037,12 +1034,11 @@ public partial class MainWindow : Window
             status = "Polling";
         }
 
-        // The cast selects the IReadOnlyDictionary GetValueOrDefault extension, which returns the
-        // type's default value when no test has been stored for this id.
+        // GetValueOrDefault returns null when no test has been stored for this id.
         return new CloverDiagnosticRow(
             environment.Id,
             environment.DisplayName,
             status,
-            ((IReadOnlyDictionary<string, CloverConnectionTestResult>)_cloverTokenTestResults).GetValueOrDefault(environment.Id));
+            _cloverTokenTestResults.GetValueOrDefault(environment.Id));
     }
 }

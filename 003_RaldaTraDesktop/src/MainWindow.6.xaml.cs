@@ -125,7 +125,7 @@ if (IsWithinButton(e.OriginalSource as DependencyObject) || CloverDiagnosticsGri
             EnvironmentPollStatus? status = _lastStatus?.EnvironmentPolls.FirstOrDefault(item => string.Equals(item.EnvironmentId, environment.Id, StringComparison.OrdinalIgnoreCase));
             // Only the OAuth branch awaits the token provider. Other modes choose their text from
             // the base URL alone.
-            string authentication = CloverAuthenticationModes.Resolve(environment) == "oauth"
+            string authentication = CloverAuthenticationModes.Resolve(environment) == CloverAuthenticationModes.OAuth
                 ? (await _cloverTokenProvider.HasRefreshableOAuthAsync(environment) ? "OAuth access/refresh token pair · automatic rotation enabled" : "OAuth selected · a usable protected token pair was not found")
                 : (CloverApiEnvironments.IsSandbox(environment.CloverBaseUrl) ? "Sandbox merchant API token" : "Production merchant API token · merchant-specific, non-expiring until revoked");
             new CloverDiagnosticDetailsWindow(environment, status, row.PollingText, row.TokenTest, authentication) { Owner = this }.ShowDialog();

@@ -44,7 +44,7 @@ public partial class MainWindow
         string labelName = RouteLabelNameText.Text.Trim();
         // When nothing is selected in the source combo, the route falls back to the "auto" routing
         // source.
-        string routingSource = RouteSourceCombo.SelectedValue as string ?? "auto";
+        string routingSource = RouteSourceCombo.SelectedValue as string ?? RoutingSources.Automatic;
         // A "*" label ID is accepted only with the "all" or "legacy_bar" source. For example, "*"
         // with source "auto" is rejected here, while "*" with "all" passes through to the next
         // checks.

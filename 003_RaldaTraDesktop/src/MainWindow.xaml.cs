@@ -232,8 +232,7 @@ public partial class MainWindow : Window
         _requestedEnvironmentId = null;
         var selectedRouteId = _editingRoute?.Id ?? (RouteList.SelectedItem as RouteConfiguration)?.Id;
         _lastStatus = await _statusStore.ReadAsync();
-        var configuration = await _configurationStore.LoadAsync();
-        _configuration = configuration;
+        _configuration = await _configurationStore.LoadAsync();
 
         UpdateDashboard(_lastStatus);
         BindEditor(selectedEnvironmentId, selectedRouteId);
@@ -411,12 +410,12 @@ public partial class MainWindow : Window
             RefreshButton.IsEnabled = false;
             RefreshButton.Content = progress.Stage switch
             {
-                "checking" => "Checking…",
-                "downloading" => "Downloading…",
-                "preparing" => "Preparing…",
-                "restart_countdown" => $"Restarting ({progress.RestartCountdown ?? 0})",
-                "installing" => "Installing…",
-                "restarting_desktop" => "Restarting…",
+                UpdateStages.Checking => "Checking…",
+                UpdateStages.Downloading => "Downloading…",
+                UpdateStages.Preparing => "Preparing…",
+                UpdateStages.RestartCountdown => $"Restarting ({progress.RestartCountdown ?? 0})",
+                UpdateStages.Installing => "Installing…",
+                UpdateStages.RestartingDesktop => "Restarting…",
                 _ => "Updating…",
             };
         }
