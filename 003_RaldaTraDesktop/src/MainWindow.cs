@@ -1,759 +1,440 @@
 /*
- * Handles the settings window's actions: editing routes and their appliance targets, running
- * appliance diagnostics, importing an older configuration, and activating the product key, plus
- * helpers for layout, elevation and the background Windows service. Each edit handler changes the
- * in-memory configuration first, calls TrySaveConfigurationAsync, and undoes its change if the
- * save fails; only after a good save does it rebind lists and refresh the dashboard. Actions that
- * write protected credentials check IsAdministrator and, when not elevated, go through
- * OfferElevation, which relaunches the executable with the runas verb and exits this instance.
- * EnsureServiceRunningAsync shares the _serviceStartInProgress and _serviceElevationRequested
- * flags, so start attempts never overlap and the elevated sc.exe fallback is tried only while that
- * flag is unset.
+ * Sets up the local stores and HTTP clients, then keeps the window current with two dispatcher
+ * timers: a 3-second status poll and a 250 ms update-progress poll. InitializeAsync runs its
+ * startup sequence only once, and it starts both timers even if that sequence fails. The progress
+ * poll sets _updateLifecycleInProgress while an update is recent and active, and clears it once a
+ * terminal stage arrives or the active stage goes stale. The status poll stays idle while that flag
+ * is set. Each async tick handler has its own in-progress flag, so a slow tick is not overlapped by
+ * the next one.
  */
-using System;
 using System.IO;
-using System.Linq;
 using System.Net.Http;
-using System.Reflection;
 using System.Security.Principal;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Threading;
+using Microsoft.Win32;
 using RaldaTra.Core;
 
 namespace RaldaTra.Desktop;
 
-public partial class MainWindow
+public partial class MainWindow : Window
 {
     /// <summary>
-    /// Saves the route form either as a new route or over _editingRoute, checking the environment,
-    /// the wildcard rule, required fields and duplicates before touching any data.
+    /// Restored only when a stale terminal update message is still the visible subtitle.
     /// </summary>
-    private async void SaveRouteButton_Click(object sender, RoutedEventArgs e)
-    {
-        if (RouteEnvironmentCombo.SelectedItem is not EnvironmentConfiguration environment)
-        {
-            RouteSaveStatusText.Text = "Create and select an environment first.";
-            return;
-        }
-
-        string labelId = RouteLabelIdText.Text.Trim();
-        string labelName = RouteLabelNameText.Text.Trim();
-        // When nothing is selected in the source combo, the route falls back to the "auto" routing
-        // source.
-        string routingSource = RouteSourceCombo.SelectedValue as string ?? RoutingSources.Automatic;
-        // A "*" label ID is accepted only with the "all" or "legacy_bar" source. For example, "*"
-        // with source "auto" is rejected here, while "*" with "all" passes through to the next
-        // checks.
-        if (labelId == "*" && routingSource is not "all" and not "legacy_bar")
-        {
-            RouteSaveStatusText.Text = "Choose a specific Clover label/category, or explicitly choose the All items route type.";
-            return;
-        }
-
-        if (string.IsNullOrWhiteSpace(labelId) || string.IsNullOrWhiteSpace(labelName))
-        {
-            RouteSaveStatusText.Text = "A Clover label or category ID and name are required.";
-            return;
-        }
-
-        // Duplicate rule: the routing source must match exactly, the label ID is compared ignoring
-        // case, and the route being edited is skipped. So "ABC" and "abc" under the same source
-        // clash, while the same ID under a different source is allowed.
-        if (environment.Routes.Any(route => route != _editingRoute && string.Equals(route.RoutingSource, routingSource, StringComparison.Ordinal) && string.Equals(route.CloverLabelId, labelId, StringComparison.OrdinalIgnoreCase)))
-        {
-            RouteSaveStatusText.Text = "That label or category already has a route of this type in this environment.";
-            return;
-        }
-
-        // The old field values are copied before the form values overwrite the route, so that a
-        // failed save can put the route back exactly as it was.
-        bool isNew = _editingRoute is null;
-        RouteConfiguration route = _editingRoute ?? new RouteConfiguration();
-        string oldLabelId = route.CloverLabelId;
-        string oldLabelName = route.CloverLabelName;
-        string oldMode = route.DeliveryMode;
-        bool oldEnabled = route.Enabled;
-        string oldSource = route.RoutingSource;
-        route.CloverLabelId = labelId;
-        route.CloverLabelName = labelName;
-        route.Enabled = RouteEnabledCheck.IsChecked == true;
-        route.RoutingSource = routingSource;
-        route.DeliveryMode = GetComboValue(RouteModeCombo, "primary_with_failover");
-        // A new route is added before the save so that the save includes it; on failure it is
-        // removed again, and an edited route gets its five fields restored instead.
-        if (isNew) environment.Routes.Add(route);
-        if (!await TrySaveConfigurationAsync(RouteSaveStatusText))
-        {
-            if (isNew) environment.Routes.Remove(route);
-            else
-            {
-                route.CloverLabelId = oldLabelId; route.CloverLabelName = oldLabelName; route.DeliveryMode = oldMode; route.Enabled = oldEnabled; route.RoutingSource = oldSource;
-            }
-            return;
-        }
-        // Rebinding with route.Id keeps the saved route selected, which the target controls below
-        // depend on through _editingRoute.
-        BindRoutes(environment, route.Id);
-        RouteSaveStatusText.Text = "Route saved. Add one or more appliance targets below.";
-        UpdateDashboard(_lastStatus);
-    }
+    private const string DefaultHeaderSubtitle = "Clover routing and appliance control";
 
     /// <summary>
-    /// Appends one appliance target to the route being edited. The route must already be saved,
-    /// because _editingRoute is only present for a route that was selected or saved.
+    /// Every store, importer, log and token provider built in the constructor shares this one paths
+    /// instance.
     /// </summary>
-    private async void AddTargetButton_Click(object sender, RoutedEventArgs e)
-    {
-        if (_editingRoute is null) { RouteSaveStatusText.Text = "Save the route before adding targets."; return; }
-        // The port must parse as an integer from 1 to 65535; "0", "70000" or "abc" all fail here,
-        // as does a blank host.
-        if (!int.TryParse(TargetPortText.Text.Trim(), out int port) || port is < 1 or > 65535 || string.IsNullOrWhiteSpace(TargetHostText.Text))
-        {
-            RouteSaveStatusText.Text = "Enter an appliance host and valid port.";
-            return;
-        }
-
-        string targetHost = TargetHostText.Text.Trim();
-        // The same host and port cannot be assigned twice to one route; the host comparison
-        // ignores case and the port must match exactly.
-        if (_editingRoute.Targets.Any(target => string.Equals(target.Host, targetHost, StringComparison.OrdinalIgnoreCase) && target.Port == port))
-        {
-            RouteSaveStatusText.Text = "That appliance host and port are already assigned to this route.";
-            return;
-        }
-
-        // A blank display name falls back to the trimmed host, so every target has a readable name
-        // in the list.
-        ApplianceTarget target = new() { DisplayName = string.IsNullOrWhiteSpace(TargetNameText.Text) ? targetHost : TargetNameText.Text.Trim(), Host = targetHost, Port = port, Enabled = true };
-        _editingRoute.Targets.Add(target);
-        // If the save fails, the target is taken out again so the in-memory route matches what is
-        // on disk.
-        if (!await TrySaveConfigurationAsync(RouteSaveStatusText)) { _editingRoute.Targets.Remove(target); return; }
-        // Clearing ItemsSource first forces the list to rebind, because setting it to the same
-        // collection instance again would not count as a change.
-        TargetList.ItemsSource = null;
-        TargetList.ItemsSource = _editingRoute.Targets;
-        BindDiagnosticTargets();
-        // The form resets with port 5000 as the default for the next target.
-        TargetNameText.Text = ""; TargetHostText.Text = ""; TargetPortText.Text = "5000";
-        BindRoutes(_editingEnvironment, _editingRoute.Id);
-        RouteSaveStatusText.Text = "Target added.";
-        UpdateDashboard(_lastStatus);
-    }
+    private readonly LocalPaths _paths = new(null);
+    private readonly StatusSnapshotStore _statusStore;
+    private readonly UpdateProgressStore _updateProgressStore;
+    private readonly ConfigurationStore _configurationStore;
+    private readonly ISecretStore _secretStore;
+    private readonly LegacyImporter _legacyImporter;
+    private readonly ApplianceClient _applianceClient;
+    private readonly ActivityLog _activityLog;
+    private readonly HttpClient _httpClient;
+    private readonly CloverAccessTokenProvider _cloverTokenProvider;
+    private readonly CloverMetadataClient _cloverMetadataClient;
+    private readonly ValidationCoordinator _validationCoordinator;
+    /// <summary>
+    /// Replaced wholesale by RefreshAsync; the status poll only merges auto-pause fields into the
+    /// objects already held here.
+    /// </summary>
+    private RaldaTraConfiguration _configuration = new();
+    private ServiceStatusSnapshot? _lastStatus;
+    private EnvironmentConfiguration? _editingEnvironment;
+    private RouteConfiguration? _editingRoute;
+    private IReadOnlyList<CloverRoutingLabel> _routingLabels = Array.Empty<CloverRoutingLabel>();
+    private string? _routingLabelEnvironmentId;
+    private bool _loadingEditor;
+    private readonly DispatcherTimer _statusRefreshTimer;
+    private readonly DispatcherTimer _updateProgressTimer;
+    private bool _statusRefreshInProgress;
+    private bool _updateProgressReadInProgress;
+    private bool _updateLifecycleInProgress;
+    /// <summary>
+    /// When set, progress snapshots written more than a second before this moment are ignored as
+    /// leftovers from an earlier update.
+    /// </summary>
+    private DateTimeOffset? _updateRequestStartedUtc;
+    /// <summary>
+    /// MinValue makes the first 15-second service check pass at once.
+    /// </summary>
+    private DateTimeOffset _lastServiceStartCheck = DateTimeOffset.MinValue;
+    private bool _serviceStartInProgress;
+    private bool _serviceElevationRequested;
+    /// <summary>
+    /// Cached so every InitializeAsync caller awaits the same run, including a failed one.
+    /// </summary>
+    private Task? _initializationTask;
+    private bool _loadingOverviewToggles;
+    private RecentOrderRow? _selectedRecentOrder;
+    private RecentOrderRow? _lookedUpOrder;
+    /// <summary>
+    /// MinValue lets the first eligible tick refresh order history immediately.
+    /// </summary>
+    private DateTimeOffset _lastOrderHistoryRefresh = DateTimeOffset.MinValue;
+    private bool _refreshingOrderHistory;
+    private bool _replayInProgress;
+    private bool _selectingReplayTarget;
+    private List<ReplayItemOption> _replayItems = new();
+    /// <summary>
+    /// One-shot selection hint that the next RefreshAsync consumes and clears.
+    /// </summary>
+    private string? _requestedEnvironmentId;
 
     /// <summary>
-    /// Removes the selected target, saves, and re-adds the target if the save fails. With no route
-    /// or no target selected it does nothing.
+    /// Keyed case-insensitively, matching how environment ids are compared elsewhere in the window.
     /// </summary>
-    private async void DeleteTargetButton_Click(object sender, RoutedEventArgs e)
+    private readonly Dictionary<string, CloverConnectionTestResult> _cloverTokenTestResults = new(StringComparer.OrdinalIgnoreCase);
+
+    public MainWindow()
     {
-        if (_editingRoute is null || TargetList.SelectedItem is not ApplianceTarget target) return;
-        _editingRoute.Targets.Remove(target);
-        if (!await TrySaveConfigurationAsync(RouteSaveStatusText)) { _editingRoute.Targets.Add(target); return; }
-        TargetList.ItemsSource = null;
-        TargetList.ItemsSource = _editingRoute.Targets;
-        BindDiagnosticTargets();
-        BindRoutes(_editingEnvironment, _editingRoute.Id);
-        UpdateDashboard(_lastStatus);
-    }
+        InitializeComponent();
 
-    /// <summary>
-    /// Copies the chosen target's host and port into the diagnostic fields, so the test buttons act
-    /// on whatever those text boxes hold, which can still be edited by hand.
-    /// </summary>
-    private void DiagnosticTargetCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
-    {
-        if (DiagnosticTargetCombo.SelectedItem is not ApplianceTargetOption option) return;
-        DiagnosticHostText.Text = option.Host;
-        DiagnosticPortText.Text = option.Port.ToString();
-        DiagnosticStatusText.Text = $"Ready to test {option.Host}:{option.Port}.";
-    }
+        _statusStore = new StatusSnapshotStore(_paths);
+        _updateProgressStore = new UpdateProgressStore(_paths);
+        _configurationStore = new ConfigurationStore(_paths);
+        _secretStore = new DpapiSecretStore(_paths);
+        _legacyImporter = new LegacyImporter(_paths, _configurationStore, _secretStore);
+        _applianceClient = new ApplianceClient(new PrinterReceiptBuilder());
+        _activityLog = new ActivityLog(_paths);
+        // One client with a 20-second timeout serves the token provider, the metadata client and
+        // both validation clients; it is disposed when the window closes.
+        _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+        _cloverTokenProvider = new CloverAccessTokenProvider(_httpClient, _secretStore, _paths);
+        _cloverMetadataClient = new CloverMetadataClient(_httpClient, _cloverTokenProvider);
+        var deploymentOptions = LoadDeploymentOptions();
+        var signatureVerifier = new RsaSignatureVerifier();
+        _validationCoordinator = new ValidationCoordinator(
+            _paths,
+            new DeviceIdentityStore(_paths),
+            new ReleaseManifestClient(_httpClient, signatureVerifier),
+            new LicenseValidationClient(_httpClient, signatureVerifier),
+            _secretStore,
+            deploymentOptions);
 
-    private async void TestConnectionButton_Click(object sender, RoutedEventArgs e)
-    {
-        // Validation failures are reported by TryGetDiagnosticEndpoint itself, so the handler
-        // simply stops.
-        if (!TryGetDiagnosticEndpoint(out string host, out int port)) return;
-        await RunDiagnosticAsync(async () =>
+        // Background priority lets status polling yield to input and rendering. The progress timer
+        // below uses Send priority, so its ticks are dispatched ahead of other queued work.
+        _statusRefreshTimer = new DispatcherTimer(DispatcherPriority.Background)
         {
-            // A plain connection test gets a 3-second timeout; the demo receipt below gets 5
-            // seconds.
-            ApplianceOperationResult result = await _applianceClient.TestConnectionAsync(host, port, TimeSpan.FromSeconds(3));
-            await ReportDiagnosticResultAsync(result);
-        });
-    }
-
-    private async void SendDemoButton_Click(object sender, RoutedEventArgs e)
-    {
-        if (!TryGetDiagnosticEndpoint(out string host, out int port)) return;
-        await RunDiagnosticAsync(async () =>
-        {
-            ApplianceOperationResult result = await _applianceClient.SendDemoReceiptAsync(host, port, TimeSpan.FromSeconds(5));
-            await ReportDiagnosticResultAsync(result);
-        });
-    }
-
-    /// <summary>
-    /// Reads and checks the diagnostic host and port, writing an error message to the status text
-    /// on failure. Because port is an out parameter it must be set on every path, so it is set to 0
-    /// when the host is missing.
-    /// </summary>
-    private bool TryGetDiagnosticEndpoint(out string host, out int port)
-    {
-        host = DiagnosticHostText.Text.Trim();
-        if (string.IsNullOrWhiteSpace(host))
-        {
-            port = 0;
-            DiagnosticStatusText.Text = "Enter the demo appliance host or IP address.";
-            DiagnosticStatusText.Foreground = new SolidColorBrush(Color.FromRgb(180, 35, 24));
-            return false;
-        }
-
-        // TryParse already sets port on failure, so this branch needs no explicit assignment; the
-        // range check still rejects values such as 0 or 65536.
-        if (!int.TryParse(DiagnosticPortText.Text.Trim(), out port) || port is < 1 or > 65535)
-        {
-            DiagnosticStatusText.Text = "Enter a TCP port between 1 and 65535.";
-            DiagnosticStatusText.Foreground = new SolidColorBrush(Color.FromRgb(180, 35, 24));
-            return false;
-        }
-
-        return true;
-    }
-
-    /// <summary>
-    /// Runs one diagnostic with both test buttons disabled so two tests cannot overlap, and
-    /// re-enables them in finally even if the action throws.
-    /// </summary>
-    private async Task RunDiagnosticAsync(Func<Task> action)
-    {
-        TestConnectionButton.IsEnabled = false;
-        SendDemoButton.IsEnabled = false;
-        DiagnosticStatusText.Foreground = new SolidColorBrush(Color.FromRgb(102, 112, 133));
-        DiagnosticStatusText.Text = "Contacting the appliance…";
-        try
-        {
-            // Results are written by the action itself through ReportDiagnosticResultAsync; this
-            // method only handles unexpected exceptions.
-            await action();
-        }
-        catch (Exception exception)
-        {
-            DiagnosticStatusText.Foreground = new SolidColorBrush(Color.FromRgb(180, 35, 24));
-            DiagnosticStatusText.Text = "Diagnostic failed: " + exception.Message;
-            // The log entry leaves out the exception message, which is shown only in the window.
-            await _activityLog.WriteAsync("Appliance diagnostic failed unexpectedly.");
-        }
-        finally
-        {
-            TestConnectionButton.IsEnabled = true;
-            SendDemoButton.IsEnabled = true;
-        }
-    }
-
-    /// <summary>
-    /// Shows the appliance result with a success or failure colour and the measured latency, and
-    /// records only success or failure and the message in the activity log.
-    /// </summary>
-    private async Task ReportDiagnosticResultAsync(ApplianceOperationResult result)
-    {
-        DiagnosticStatusText.Foreground = new SolidColorBrush(result.Success ? Color.FromRgb(6, 118, 71) : Color.FromRgb(180, 35, 24));
-        DiagnosticStatusText.Text = $"{result.Message} ({result.LatencyMilliseconds} ms)";
-        await _activityLog.WriteAsync($"Appliance diagnostic: {(result.Success ? "success" : "failure")}; {result.Message}");
-    }
-
-    /// <summary>
-    /// Lets the user pick the old installation folder. The config.json check here only sets the
-    /// message; ImportLegacyButton_Click checks again before importing.
-    /// </summary>
-    private void BrowseLegacyButton_Click(object sender, RoutedEventArgs e)
-    {
-        using System.Windows.Forms.FolderBrowserDialog dialog = new()
-        {
-            Description = "Select the folder containing the old RaldaTra config.json",
-            ShowNewFolderButton = false,
-            UseDescriptionForTitle = true
+            Interval = TimeSpan.FromSeconds(3),
         };
-        // Cancelling or closing the dialog leaves the current path and status unchanged.
-        if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
-        LegacyPathText.Text = dialog.SelectedPath;
-        LegacyImportStatusText.Text = File.Exists(Path.Combine(dialog.SelectedPath, "config.json"))
-            ? "Legacy configuration found and ready to import."
-            : "This folder does not contain config.json.";
+        _statusRefreshTimer.Tick += StatusRefreshTimer_Tick;
+        _updateProgressTimer = new DispatcherTimer(DispatcherPriority.Send)
+        {
+            Interval = TimeSpan.FromMilliseconds(250),
+        };
+        _updateProgressTimer.Tick += UpdateProgressTimer_Tick;
+
+        DataLocationText.Text = _paths.Root;
+        AboutVersionText.Text = $"Version {VersionInfo.Current} · .NET 9 · Windows x64";
+        UpdateElevationStatus();
+        Loaded += (_, _) => ApplyResponsiveLayout();
+        // Stops both timers so no new tick starts, then disposes the shared HTTP client.
+        Closed += (_, _) =>
+        {
+            _statusRefreshTimer.Stop();
+            _updateProgressTimer.Stop();
+            _httpClient.Dispose();
+        };
     }
 
     /// <summary>
-    /// Stores the activation key, requests online validation, and on acceptance starts the service.
-    /// Elevation is required first because the key goes into the machine-protected store.
+    /// Only checks whether config.json exists in the given folder; nothing is imported here.
     /// </summary>
-    private async void ActivateButton_Click(object sender, RoutedEventArgs e)
+    public void NavigateToSettings(string? legacyPath = null)
     {
-        if (!IsAdministrator())
+        MainNavigation.SelectedItem = SettingsTab;
+        if (!string.IsNullOrWhiteSpace(legacyPath))
         {
-            ActivationStatusText.Text = "Administrator access is required to protect the activation key.";
-            // The legacy path is passed along so that it survives the restart; the key itself is
-            // not, which is why the message asks the user to enter it again.
-            OfferElevation("RaldaTra must restart with administrator privileges. After it reopens, enter the activation key again.", "--settings", LegacyPathText.Text, ActivationStatusText);
-            return;
-        }
-
-        string activationCode = ActivationCodeBox.Password.Trim();
-        if (string.IsNullOrWhiteSpace(activationCode))
-        {
-            ActivationStatusText.Text = "Enter the activation key supplied for this installation.";
-            return;
-        }
-
-        ActivateButton.IsEnabled = false;
-        ActivationStatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(102, 112, 133));
-        ActivationStatusText.Text = "Protecting the activation key and requesting online validation…";
-        try
-        {
-            // The key is stored before validation, and the request file gets the current UTC time
-            // in round-trip "O" format, so these steps happen even if the online check then fails.
-            await _secretStore.SetAsync("license.activation-code", activationCode);
-            await File.WriteAllTextAsync(_paths.ActivationRequestPath, DateTimeOffset.UtcNow.ToString("O"));
-            await _activityLog.WriteAsync("A product activation revalidation was requested from the desktop app.");
-            ActivationStatusText.Text = "Contacting the RaldaTra activation service…";
-            DeliveryAuthorization authorization = await _validationCoordinator.ValidateOnlineAsync(CancellationToken.None);
-            // Only an Active mode that also allows delivery counts as success; any other mode
-            // falls through to the "not accepted" message.
-            if (authorization.Mode == DeliveryAuthorizationMode.Active && authorization.CanDeliver)
-            {
-                // The key field is cleared only on success, so a rejected key stays in the box for
-                // correction.
-                ActivationCodeBox.Password = "";
-                ActivationStatusText.Foreground = new SolidColorBrush(Color.FromRgb(6, 118, 71));
-                // Elevation is allowed here, so an access-denied start can fall back to the
-                // elevated sc.exe launch.
-                await EnsureServiceRunningAsync(true);
-                await RefreshStatusAsync();
-                // The service is treated as already publishing if the latest status is under 3
-                // minutes old. For example, a status from 1 minute ago gives the "authorized"
-                // message, while one from 10 minutes ago or none gives the "starting" message.
-                bool serviceAlreadyPublishing = _lastStatus is not null && DateTimeOffset.UtcNow - _lastStatus.UpdatedAtUtc < TimeSpan.FromMinutes(3);
-                ActivationStatusText.Text = serviceAlreadyPublishing
-                    ? "Activation succeeded. The Windows service is authorized for bar delivery."
-                    : "Activation succeeded. The Windows service is starting; status will update automatically.";
-                await _activityLog.WriteAsync("Online product activation succeeded from the desktop app.");
-                return;
-            }
-            ActivationStatusText.Foreground = new SolidColorBrush(Color.FromRgb(180, 35, 24));
-            ActivationStatusText.Text = "Activation was not accepted: " + authorization.Message;
-            await _activityLog.WriteAsync($"Online product activation was not accepted: {authorization.Mode}.");
-        }
-        catch (UnauthorizedAccessException)
-        {
-            ActivationStatusText.Foreground = new SolidColorBrush(Color.FromRgb(180, 35, 24));
-            ActivationStatusText.Text = "Activation requires running RaldaTra as administrator so it can update the machine-protected credential store.";
-        }
-        catch (HttpRequestException exception)
-        {
-            ActivationStatusText.Foreground = new SolidColorBrush(Color.FromRgb(180, 35, 24));
-            // When the response carried a status code, it is shown as a number, e.g. "HTTP 403";
-            // without one the failure is reported as the service being unreachable.
-            ActivationStatusText.Text = exception.StatusCode.HasValue ? $"Activation service returned HTTP {(int)exception.StatusCode.Value}: {exception.Message}" : "Activation could not reach the online service: " + exception.Message;
-            await _activityLog.WriteAsync("Online product activation failed: " + exception.Message);
-        }
-        catch (Exception exception)
-        {
-            ActivationStatusText.Foreground = new SolidColorBrush(Color.FromRgb(180, 35, 24));
-            ActivationStatusText.Text = "Activation request could not be saved: " + exception.Message;
-            await _activityLog.WriteAsync("Online product activation failed: " + exception.Message);
-        }
-        finally
-        {
-            ActivateButton.IsEnabled = true;
+            LegacyPathText.Text = legacyPath;
+            LegacyImportStatusText.Text = File.Exists(Path.Combine(legacyPath, "config.json"))
+                ? "Legacy configuration found and ready to import."
+                : "The carried-over folder does not contain config.json.";
         }
     }
 
     /// <summary>
-    /// Imports the older configuration after checking the folder, config.json, elevation and, if
-    /// settings already exist, the user's consent; on success it reloads the window through
-    /// RefreshAsync.
+    /// Only records the id; the environment is selected when RefreshAsync next runs.
     /// </summary>
-    private async void ImportLegacyButton_Click(object sender, RoutedEventArgs e)
+    public void NavigateToEnvironments(string? environmentId = null)
     {
-        string legacyPath = LegacyPathText.Text.Trim();
-        if (string.IsNullOrWhiteSpace(legacyPath) || !Directory.Exists(legacyPath))
-        {
-            LegacyImportStatusText.Text = "Select a valid legacy RaldaTra folder first.";
-            return;
-        }
+        _requestedEnvironmentId = environmentId;
+        MainNavigation.SelectedItem = EnvironmentsTab;
+    }
 
-        if (!File.Exists(Path.Combine(legacyPath, "config.json")))
-        {
-            LegacyImportStatusText.Text = "The selected folder does not contain config.json.";
-            return;
-        }
+    public void NavigateToDiagnostics()
+    {
+        MainNavigation.SelectedItem = DiagnosticsTab;
+    }
 
-        if (!IsAdministrator())
-        {
-            LegacyImportStatusText.Text = "Administrator access is required to protect imported credentials.";
-            // The chosen folder goes into the restart arguments so the relaunched window can offer
-            // it again.
-            OfferElevation("RaldaTra must restart with administrator privileges before importing protected credentials. The selected folder will be preserved.", "--settings", legacyPath, LegacyImportStatusText);
-            return;
-        }
+    public void NavigateToOrders()
+    {
+        MainNavigation.SelectedItem = ActivityTab;
+    }
 
-        // The replace warning appears only when at least one environment exists; with zero
-        // environments the import goes ahead without asking.
-        if (_configuration.Environments.Count > 0 &&
-            MessageBox.Show("Importing will replace the native environment and routing configuration. The existing native settings file and old installation are not deleted. Continue?", "Import legacy configuration", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
-        {
-            return;
-        }
+    public Task InitializeAsync()
+    {
+        _initializationTask ??= InitializeCoreAsync();
+        return _initializationTask;
+    }
 
-        ImportLegacyButton.IsEnabled = false;
-        LegacyImportStatusText.Text = "Importing configuration and archiving operational data…";
+    /// <summary>
+    /// Update-check failures are caught separately so they do not mark initialization incomplete;
+    /// any other failure does. The finally block starts polling either way, so the window recovers
+    /// on later ticks.
+    /// </summary>
+    private async Task InitializeCoreAsync()
+    {
         try
         {
-            LegacyImportResult result = await _legacyImporter.ImportAsync(legacyPath);
-            LegacyImportStatusText.Text = $"Imported {result.EnvironmentsImported} environment(s) and {result.SecretsImported} protected credential(s). Archive: {result.ArchivePath}";
-            await _activityLog.WriteAsync($"Legacy configuration imported from {legacyPath}. Environments={result.EnvironmentsImported}; Secrets={result.SecretsImported}.");
+            await EnsureServiceRunningAsync(allowElevation: true);
             await RefreshAsync();
-        }
-        catch (UnauthorizedAccessException)
-        {
-            LegacyImportStatusText.Text = "Import requires the RaldaTra desktop app to be run as administrator so it can write the protected credential store.";
-        }
-        catch (JsonException)
-        {
-            LegacyImportStatusText.Text = "The selected config.json is not valid JSON or is damaged.";
-        }
-        catch (Exception exception)
-        {
-            LegacyImportStatusText.Text = "Import failed: " + exception.Message;
-        }
-        finally
-        {
-            ImportLegacyButton.IsEnabled = true;
-        }
-    }
-
-    /// <summary>
-    /// Writes the whole configuration and updates the two header counters. The environment count
-    /// includes only enabled environments, while the route count totals routes across all of them.
-    /// For example, one disabled environment with 3 routes and one enabled with 2 gives counts of 1
-    /// and 5.
-    /// </summary>
-    private async Task SaveConfigurationAsync()
-    {
-        await _configurationStore.SaveAsync(_configuration);
-        EnvironmentCountText.Text = _configuration.Environments.Count(environment => environment.Enabled).ToString();
-        RouteCountText.Text = _configuration.Environments.Sum(environment => environment.Routes.Count).ToString();
-    }
-
-    private void RestartElevatedButton_Click(object sender, RoutedEventArgs e)
-    {
-        // confirm is false because the button itself is the request, so no dialog is shown before
-        // the UAC prompt.
-        OfferElevation("RaldaTra will restart with administrator privileges.", "--settings", LegacyPathText.Text, ElevationStatusText, confirm: false);
-    }
-
-    /// <summary>
-    /// Shows whether the process is elevated and hides the restart button once it is.
-    /// </summary>
-    private void UpdateElevationStatus()
-    {
-        bool elevated = IsAdministrator();
-        ElevationStatusText.Text = elevated
-            ? "RaldaTra is running with administrator privileges. Protected credentials and legacy imports are available."
-            : "RaldaTra is running normally. Windows will display a UAC prompt when an action needs access to protected credentials.";
-        ElevationStatusText.Foreground = new System.Windows.Media.SolidColorBrush(elevated
-            ? System.Windows.Media.Color.FromRgb(6, 118, 71)
-            : System.Windows.Media.Color.FromRgb(181, 71, 8));
-        RestartElevatedButton.Visibility = elevated ? Visibility.Collapsed : Visibility.Visible;
-    }
-
-    private void MainWindow_SizeChanged(object sender, SizeChangedEventArgs e)
-    {
-        ApplyResponsiveLayout();
-    }
-
-    /// <summary>
-    /// Switches between a compact and a wide layout at 1100 pixels of window width. For example, at
-    /// 1000 pixels the rail is 176 wide and the routing list gets a 1-star column; at 1200 it is
-    /// 212 and 2-star.
-    /// </summary>
-    private void ApplyResponsiveLayout()
-    {
-        // The early return happens only when the window is both unloaded and has no width yet; in
-        // every other case the layout is applied.
-        if (!IsLoaded && ActualWidth <= 0) return;
-
-        bool compact = ActualWidth < 1100;
-        NavigationRail.Width = compact ? 176 : 212;
-        foreach (TabItem tab in MainNavigation.Items.OfType<TabItem>())
-        {
-            tab.MinWidth = compact ? 144 : 180;
-            tab.Padding = compact ? new Thickness(14, 12, 14, 12) : new Thickness(18, 13, 18, 13);
-            tab.Margin = compact ? new Thickness(6, 3, 6, 3) : new Thickness(8, 3, 8, 3);
-        }
-
-        HeaderSubtitleText.Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
-        HeaderDataFolderButton.Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
-        EnvironmentListColumn.Width = new GridLength(compact ? 190 : 260);
-        EnvironmentGapColumn.Width = new GridLength(compact ? 12 : 18);
-        EnvironmentLabelColumn.Width = new GridLength(compact ? 120 : 150);
-        RoutingListColumn.Width = new GridLength(compact ? 1 : 2, GridUnitType.Star);
-        RoutingGapColumn.Width = new GridLength(compact ? 12 : 18);
-        ActivityOrdersColumn.Width = new GridLength(compact ? 2 : 3, GridUnitType.Star);
-        ActivityGapColumn.Width = new GridLength(compact ? 10 : 16);
-    }
-
-    /// <summary>
-    /// Treats the service as installed when its key exists under the machine's Services registry
-    /// branch; OpenSubKey returns null for a missing key.
-    /// </summary>
-    private static bool IsWindowsServiceInstalled()
-    {
-        try
-        {
-            using Microsoft.Win32.RegistryKey? key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\GarvavioRaldaTra");
-            return key is not null;
-        }
-        catch (System.Security.SecurityException)
-        {
-            // Being unable to read the key is reported the same way as the service not being
-            // installed.
-            return false;
-        }
-    }
-
-    /// <summary>
-    /// Reports false both when the service is missing and when its status cannot be read, so
-    /// callers cannot tell those cases apart from "stopped".
-    /// </summary>
-    private static bool IsWindowsServiceRunning()
-    {
-        try
-        {
-            using var controller = new System.ServiceProcess.ServiceController("GarvavioRaldaTra");
-            return controller.Status == System.ServiceProcess.ServiceControllerStatus.Running;
-        }
-        catch (InvalidOperationException)
-        {
-            return false;
-        }
-        catch (System.ComponentModel.Win32Exception)
-        {
-            return false;
-        }
-    }
-
-    /// <summary>
-    /// Tries to bring the installed service into the Running state and returns whether it got
-    /// there. Overlapping calls return false at once because of the in-progress flag, which finally
-    /// clears.
-    /// </summary>
-    private async Task<bool> EnsureServiceRunningAsync(bool allowElevation)
-    {
-        if (_serviceStartInProgress || !IsWindowsServiceInstalled()) return false;
-        _lastServiceStartCheck = DateTimeOffset.UtcNow;
-        _serviceStartInProgress = true;
-        try
-        {
-            using var controller = new System.ServiceProcess.ServiceController("GarvavioRaldaTra");
-            // Refresh makes sure the status read below is current rather than whatever the
-            // controller held before.
-            controller.Refresh();
-            if (controller.Status == System.ServiceProcess.ServiceControllerStatus.Running) return true;
-            HeaderStatusText.Text = controller.Status == System.ServiceProcess.ServiceControllerStatus.StartPending ? "Service starting" : "Starting service";
             try
             {
-                // A paused service is continued; a service that is stopping is first allowed up to
-                // 12 seconds to stop and is then started; a stopped one is started. StartPending
-                // and ContinuePending match none of these and simply go to the wait below.
-                if (controller.Status == System.ServiceProcess.ServiceControllerStatus.Paused)
-                    controller.Continue();
-                else if (controller.Status == System.ServiceProcess.ServiceControllerStatus.StopPending)
-                {
-                    await Task.Run(() => controller.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(12)));
-                    controller.Start();
-                }
-                else if (controller.Status == System.ServiceProcess.ServiceControllerStatus.Stopped)
-                    controller.Start();
-                // The blocking wait runs on a worker thread so the window stays responsive; if
-                // Running is not reached within 12 seconds, WaitForStatus throws a
-                // TimeoutException, which is caught below.
-                await Task.Run(() => controller.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running, TimeSpan.FromSeconds(12)));
-                controller.Refresh();
-                return controller.Status == System.ServiceProcess.ServiceControllerStatus.Running;
+                await RequestAndMonitorUpdateAsync("desktop startup");
             }
-            catch (Exception exception) when (IsAccessDenied(exception) && allowElevation && !_serviceElevationRequested)
+            catch (Exception updateException)
             {
-                _serviceElevationRequested = true;
-                HeaderStatusText.Text = "Administrator approval required";
-                try
-                {
-                    // sc.exe is launched elevated from the system folder and not awaited, so this
-                    // method returns false even when that start later succeeds.
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-                    {
-                        FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "sc.exe"),
-                        Arguments = "start GarvavioRaldaTra",
-                        UseShellExecute = true,
-                        Verb = "runas"
-                    });
-                }
-                catch (System.ComponentModel.Win32Exception startException) when (startException.NativeErrorCode == 1223)
-                {
-                    HeaderStatusText.Text = "Service start cancelled";
-                }
-                catch (Exception startException)
-                {
-                    HeaderStatusText.Text = "Service could not start";
-                    await _activityLog.WriteAsync("Elevated Windows service start failed: " + startException.Message);
-                }
-                return false;
-            }
-            catch (System.ComponentModel.Win32Exception exception) when (exception.NativeErrorCode == 1223)
-            {
-                HeaderStatusText.Text = "Service start cancelled";
-                return false;
-            }
-            catch (Exception exception) when (exception is InvalidOperationException or System.ServiceProcess.TimeoutException or System.ComponentModel.Win32Exception)
-            {
-                HeaderStatusText.Text = "Service could not start";
-                await _activityLog.WriteAsync("Windows service start failed: " + exception.Message);
-                return false;
+                ResetUpdateRequestState();
+                HeaderSubtitleText.Text = $"Startup update check will be retried later: {updateException.Message}";
+                await _activityLog.WriteAsync($"The desktop startup update check could not be completed. {updateException.Message}");
             }
         }
-        finally { _serviceStartInProgress = false; }
-    }
-
-    /// <summary>
-    /// Returns true when the exception or any inner exception is a Win32Exception with code 5,
-    /// access denied. The inner exceptions are walked because the service controller can report a
-    /// failure as an InvalidOperationException that wraps the Win32 error.
-    /// </summary>
-    private static bool IsAccessDenied(Exception exception)
-    {
-        for (Exception? current = exception; current is not null; current = current.InnerException)
-            if (current is System.ComponentModel.Win32Exception { NativeErrorCode: 5 }) return true;
-        return false;
-    }
-
-    /// <summary>
-    /// Relaunches the current executable elevated with the given arguments and then exits this
-    /// instance. If the launch throws, including a cancelled UAC prompt, the current window stays
-    /// open and shows the reason.
-    /// </summary>
-    private void OfferElevation(string message, string destinationArgument, string legacyPath, System.Windows.Controls.TextBlock statusText, bool confirm = true, string? environmentId = null)
-    {
-        if (confirm &&
-            MessageBox.Show(message + "\n\nContinue to the Windows UAC prompt?", "Administrator access required", MessageBoxButton.YesNo, MessageBoxImage.Information) != MessageBoxResult.Yes)
+        catch (Exception ex)
         {
-            statusText.Text = "Administrator restart was not requested.";
+            HeaderStatusText.Text = "Initialization incomplete";
+            WorkerText.Text = $"The desktop app could not initialize local status: {ex.Message}";
+        }
+        finally
+        {
+            _statusRefreshTimer.Start();
+            _updateProgressTimer.Start();
+        }
+    }
+
+    /// <summary>
+    /// The selection is captured before the configuration is reloaded so BindEditor can reselect by
+    /// id on the new objects. Precedence is the requested id, then the environment being edited,
+    /// then the list selection.
+    /// </summary>
+    public async Task RefreshAsync()
+    {
+        var selectedEnvironmentId = _requestedEnvironmentId ?? _editingEnvironment?.Id ?? (EnvironmentList.SelectedItem as EnvironmentConfiguration)?.Id;
+        _requestedEnvironmentId = null;
+        var selectedRouteId = _editingRoute?.Id ?? (RouteList.SelectedItem as RouteConfiguration)?.Id;
+        _lastStatus = await _statusStore.ReadAsync();
+        _configuration = await _configurationStore.LoadAsync();
+
+        UpdateDashboard(_lastStatus);
+        BindEditor(selectedEnvironmentId, selectedRouteId);
+        BindDiagnosticTargets();
+        BindOverviewEnvironments();
+        BindCloverDiagnostics();
+        await RefreshOrderHistoryAsync();
+    }
+
+    /// <summary>
+    /// Lighter than RefreshAsync: it keeps the in-memory configuration and editor state, merges
+    /// service-managed pause state, and re-resolves the edited environment by id before updating
+    /// its service details.
+    /// </summary>
+    private async Task RefreshStatusAsync()
+    {
+        _lastStatus = await _statusStore.ReadAsync();
+        var latestConfiguration = await _configurationStore.LoadAsync();
+        MergeServiceManagedEnvironmentState(latestConfiguration);
+        UpdateDashboard(_lastStatus);
+
+        var statusEditingEnvironment = _editingEnvironment is null
+            ? null
+            : _configuration.Environments.FirstOrDefault(environment =>
+                string.Equals(environment.Id, _editingEnvironment.Id, StringComparison.OrdinalIgnoreCase));
+        UpdateEnvironmentServiceDetails(statusEditingEnvironment);
+    }
+
+    /// <summary>
+    /// Both early returns pass through finally, which clears the guard flag. Only IO and access
+    /// errors are caught here, and any other exception escapes this async void handler.
+    /// </summary>
+    private async void StatusRefreshTimer_Tick(object? sender, EventArgs e)
+    {
+        if (_statusRefreshInProgress)
+        {
             return;
         }
 
+        _statusRefreshInProgress = true;
         try
         {
-            string executablePath = Environment.ProcessPath
-                ?? throw new InvalidOperationException("The RaldaTra executable path could not be determined.");
-            var startInfo = new System.Diagnostics.ProcessStartInfo
+            if (_updateLifecycleInProgress)
             {
-                FileName = executablePath,
-                UseShellExecute = true,
-                Verb = "runas"
+                return;
+            }
+
+            // Example: if the last check was 16 seconds ago, the service is checked again; if it
+            // was 5 seconds ago, the check is skipped.
+            if (DateTimeOffset.UtcNow - _lastServiceStartCheck >= TimeSpan.FromSeconds(15))
+            {
+                await EnsureServiceRunningAsync(allowElevation: true);
+            }
+
+            await RefreshStatusAsync();
+            // Order history is polled only while the Activity tab is shown, at most once every 6
+            // seconds.
+            if (MainNavigation.SelectedItem == ActivityTab &&
+                DateTimeOffset.UtcNow - _lastOrderHistoryRefresh >= TimeSpan.FromSeconds(6))
+            {
+                await RefreshOrderHistoryAsync();
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            HeaderStatusText.Text = "Status temporarily unavailable";
+        }
+        finally
+        {
+            _statusRefreshInProgress = false;
+        }
+    }
+
+    /// <summary>
+    /// Only environments present in both configurations are touched, matched case-insensitively by
+    /// id. Example: locally Enabled=true, but the service reports Enabled=false with a pause
+    /// reason. This counts as a fresh auto-pause, so the enabled flag and both pause fields are
+    /// copied in. If the environment is open in the editor, its checkbox is also cleared.
+    /// </summary>
+    private void MergeServiceManagedEnvironmentState(RaldaTraConfiguration latestConfiguration)
+    {
+        foreach (var latest in latestConfiguration.Environments)
+        {
+            var local = _configuration.Environments.FirstOrDefault(environment =>
+                string.Equals(environment.Id, latest.Id, StringComparison.OrdinalIgnoreCase));
+            if (local is null)
+            {
+                continue;
+            }
+
+            var autoPaused = local.Enabled &&
+                             !latest.Enabled &&
+                             !string.IsNullOrWhiteSpace(latest.AutoPauseReason);
+            // Also catches the service clearing or changing the pause reason or time, for example
+            // after a re-enable, without it counting as a fresh pause.
+            var autoPauseChanged = !string.Equals(local.AutoPauseReason, latest.AutoPauseReason, StringComparison.Ordinal) ||
+                                   local.AutoPausedAtUtc != latest.AutoPausedAtUtc;
+            if (!autoPaused && !autoPauseChanged)
+            {
+                continue;
+            }
+
+            // The enabled flag is copied in both cases, so a service-side change to it is never
+            // overwritten by the stale local value.
+            local.Enabled = latest.Enabled;
+            local.AutoPausedAtUtc = latest.AutoPausedAtUtc;
+            local.AutoPauseReason = latest.AutoPauseReason;
+
+            if (!autoPaused)
+            {
+                continue;
+            }
+
+            if (string.Equals(_editingEnvironment?.Id, local.Id, StringComparison.OrdinalIgnoreCase))
+            {
+                EnvironmentEnabledCheck.IsChecked = false;
+                EnvironmentSaveStatusText.Text = "Clover returned HTTP 401. This environment was paused automatically; replace or correct the token before re-enabling it.";
+            }
+        }
+    }
+
+    /// <summary>
+    /// Uses the same overlap guard as the status poll. A null snapshot, meaning no progress to
+    /// show, leaves the header untouched.
+    /// </summary>
+    private async void UpdateProgressTimer_Tick(object? sender, EventArgs e)
+    {
+        if (_updateProgressReadInProgress)
+        {
+            return;
+        }
+
+        _updateProgressReadInProgress = true;
+        try
+        {
+            var progress = await _updateProgressStore.ReadAsync();
+            if (progress is not null)
+            {
+                ApplyUpdateProgress(progress);
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            // Another process may be writing or replacing the progress file. The next tick will recover.
+        }
+        finally
+        {
+            _updateProgressReadInProgress = false;
+        }
+    }
+
+    /// <summary>
+    /// Example with a request started at 12:00:10: a snapshot stamped 12:00:09.5 is accepted, while
+    /// one stamped 12:00:08 is dropped.
+    /// </summary>
+    private void ApplyUpdateProgress(UpdateProgressSnapshot progress)
+    {
+        if (_updateRequestStartedUtc is { } requestStartedUtc &&
+            progress.UpdatedAtUtc < requestStartedUtc.AddSeconds(-1))
+        {
+            // Ignore completion breadcrumbs from a previous update while the new request is still being acknowledged.
+            return;
+        }
+
+        var age = DateTimeOffset.UtcNow - progress.UpdatedAtUtc;
+        // An active stage older than 15 minutes is treated as stale: outside a requested check it
+        // only ends a lifecycle still shown, as a terminal stage read late does.
+        if (UpdateStages.IsActive(progress.Stage) && age <= TimeSpan.FromMinutes(15))
+        {
+            _updateLifecycleInProgress = true;
+            HeaderSubtitleText.Text = progress.Message;
+            HeaderStatusText.Text = "Updating";
+            HeaderStatusText.Foreground = new SolidColorBrush(Color.FromRgb(80, 70, 229));
+            HeaderStatusDot.Fill = new SolidColorBrush(Color.FromRgb(99, 91, 255));
+            RefreshButton.IsEnabled = false;
+            RefreshButton.Content = progress.Stage switch
+            {
+                UpdateStages.Checking => "Checking…",
+                UpdateStages.Downloading => "Downloading…",
+                UpdateStages.Preparing => "Preparing…",
+                UpdateStages.RestartCountdown => $"Restarting ({progress.RestartCountdown ?? 0})",
+                UpdateStages.Installing => "Installing…",
+                UpdateStages.RestartingDesktop => "Restarting…",
+                _ => "Updating…",
             };
-
-            // When the process is the dotnet host, the entry assembly path must come first, or the
-            // elevated process would start the host without this application.
-            if (Path.GetFileNameWithoutExtension(executablePath).Equals("dotnet", StringComparison.OrdinalIgnoreCase))
-            {
-                startInfo.ArgumentList.Add(Assembly.GetEntryAssembly()?.Location ?? throw new InvalidOperationException("The RaldaTra application assembly could not be determined."));
-            }
-
-            // ArgumentList quotes each item separately, so a legacy path such as "C:\Old Bar"
-            // reaches the new process as one argument after "--legacy-path".
-            startInfo.ArgumentList.Add(destinationArgument);
-            if (!string.IsNullOrWhiteSpace(legacyPath))
-            {
-                startInfo.ArgumentList.Add("--legacy-path");
-                startInfo.ArgumentList.Add(legacyPath);
-            }
-            if (!string.IsNullOrWhiteSpace(environmentId))
-            {
-                startInfo.ArgumentList.Add("--environment-id");
-                startInfo.ArgumentList.Add(environmentId);
-            }
-
-            System.Diagnostics.Process.Start(startInfo);
-            // The exit happens only after Process.Start returns, so a failed launch never closes
-            // the running window.
-            if (Application.Current is App app) app.ExitForRestart();
-            else Application.Current.Shutdown();
         }
-        catch (System.ComponentModel.Win32Exception exception) when (exception.NativeErrorCode == 1223)
+        else if (UpdateStages.IsTerminal(progress.Stage) && age <= TimeSpan.FromSeconds(10))
         {
-            statusText.Text = "The Windows UAC prompt was cancelled.";
+            HeaderSubtitleText.Text = progress.Message;
+            RefreshButton.Content = "Refresh";
+            RefreshButton.IsEnabled = true;
+            _updateLifecycleInProgress = false;
         }
-        catch (Exception exception)
+        else if (_updateLifecycleInProgress && _updateRequestStartedUtc is null)
         {
-            statusText.Text = "RaldaTra could not restart as administrator: " + exception.Message;
+            HeaderSubtitleText.Text = DefaultHeaderSubtitle;
+            ResetUpdateRequestState();
         }
-    }
-
-    /// <summary>
-    /// Returns true only when the process token holds the Administrators role; under UAC a
-    /// non-elevated process run by an administrator gets false.
-    /// </summary>
-    private static bool IsAdministrator()
-    {
-        using WindowsIdentity identity = WindowsIdentity.GetCurrent();
-        return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
-    }
-
-    /// <summary>
-    /// Reads appsettings.json from the application folder. A missing file, invalid JSON or a JSON
-    /// null each yield default options; other read errors are not caught here.
-    /// </summary>
-    private static DeploymentOptions LoadDeploymentOptions()
-    {
-        string optionsPath = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
-        if (!File.Exists(optionsPath)) return new DeploymentOptions();
-        try
+        else if (UpdateStages.IsTerminal(progress.Stage) &&
+                 string.Equals(HeaderSubtitleText.Text, progress.Message, StringComparison.Ordinal))
         {
-            return JsonSerializer.Deserialize<DeploymentOptions>(File.ReadAllText(optionsPath), JsonFiles.Options) ?? new DeploymentOptions();
+            HeaderSubtitleText.Text = DefaultHeaderSubtitle;
         }
-        catch (JsonException)
-        {
-            return new DeploymentOptions();
-        }
-    }
-
-    /// <summary>
-    /// Wraps SaveConfigurationAsync and turns failures into a message on the given status text.
-    /// Callers use the false result to undo their in-memory change, so it must be returned for
-    /// every caught failure.
-    /// </summary>
-    private async Task<bool> TrySaveConfigurationAsync(TextBlock statusText)
-    {
-        try
-        {
-            await SaveConfigurationAsync();
-            return true;
-        }
-        catch (UnauthorizedAccessException)
-        {
-            statusText.Text = "RaldaTra could not write its ProgramData settings. Run the app as administrator or repair the installation permissions.";
-        }
-        catch (IOException exception)
-        {
-            statusText.Text = "Settings could not be written: " + exception.Message;
-        }
-        catch (Exception exception)
-        {
-            statusText.Text = "Could not save: " + exception.Message;
-        }
-        // Reached only after one of the catches has set a message.
-        return false;
     }
 }

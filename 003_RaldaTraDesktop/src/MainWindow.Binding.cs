@@ -352,8 +352,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Returns while the label field is still null, as it can be while the window's XAML is still
-    /// loading and selection events fire early.
+    /// Returns while the label field is still null, as it can be while InitializeComponent is still
+    /// building the window and selection events fire early.
     /// </summary>
     private void UpdateCloverAuthenticationFields()
     {
